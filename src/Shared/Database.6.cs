@@ -335,7 +335,7 @@ namespace ProjectHours.Shared
         /// Builds one ManagerRegistration per registration ID of the current user: a header taken
         /// from one worker row, then all worker hours, then all tool hours.
         /// </summary>
-        public static List<ManagerRegistration> GetManagerRegistrationsBySite(int? status, DateTime? fromDate, DateTime? toDate)
+        public static List<ManagerRegistration> GetManagerRegistrationsBySite(int? status = null, DateTime? fromDate = null, DateTime? toDate = null)
         {
             List<ManagerRegistration> registrations = new List<ManagerRegistration>();
 
@@ -508,7 +508,7 @@ namespace ProjectHours.Shared
         /// The status and date filters are passed straight through to GetRegistrations. The result
         /// is sorted by date, newest first, then by type, worker number and tool description.
         /// </summary>
-        public static List<Registration> GetManagerRegistrationsByResource(int? status, DateTime? fromDate, DateTime? toDate)
+        public static List<Registration> GetManagerRegistrationsByResource(int? status = null, DateTime? fromDate = null, DateTime? toDate = null)
         {
             List<Registration> registrations = new List<Registration>();
 

@@ -17,7 +17,7 @@ namespace ProjectHours.Shared {
 		/// Builds the full entry (header, attachments, workers, tools) for each registration of the
 		/// current user, opening one connection for all of them.
 		/// </summary>
-		public static List<ManagerRegistration> GetManagerRegistrations(int? status, DateTime? fromDate, DateTime? toDate)
+		public static List<ManagerRegistration> GetManagerRegistrations(int? status, DateTime? fromDate = null, DateTime? toDate = null)
 		{
 			List<ManagerRegistration> lstManagerRegistrations = new List<ManagerRegistration>();
 	        using (SqliteConnection conn = new SqliteConnection("Data Source=" + Global.DatabaseFilePath)) {
@@ -36,7 +36,7 @@ namespace ProjectHours.Shared {
 					if (status == null) sql += " AND StatusID<>1"; else sql += " AND StatusID=" + status;
 					// The date filter applies only when both bounds are given; a single bound is
 					// ignored. Both ends are inclusive.
-					if (fromDate != null && toDate != null) sql += " AND RegistrationDate>=" + Helper.DateSQL(fromDate) + " AND RegistrationDate<=" + Helper.DateSQL(toDate);
+					if (fromDate != null && toDate != null) sql += " AND RegistrationDate>=" + Helper.DateSQL(fromDate, false) + " AND RegistrationDate<=" + Helper.DateSQL(toDate, false);
 
 	                cmd.CommandText = sql;
 	                try {

@@ -705,7 +705,7 @@ namespace ProjectHours.Shared
 		}
 		public static Message GetMessage(int id)
 		{
-			Message m = new Message();
+			Message m = null;
 			using (SqliteConnection currentDbCon = new SqliteConnection(@"Data Source=" + Global.DatabaseFilePath))
 			{
 				currentDbCon.Open();
@@ -717,8 +717,7 @@ namespace ProjectHours.Shared
 					try
 					{
 						SqliteDataReader dbEsiti = cmd.ExecuteReader();
-						// If no row matches, the empty Message created above is returned, not
-						// null. Null is returned only when the query fails.
+						// If no row matches, or the query fails, null is returned.
 						while (dbEsiti.Read())
 						{
 							m = new Message();
@@ -742,6 +741,97 @@ namespace ProjectHours.Shared
 				currentDbCon.Close();
 			}
 			return m;
+		}
+
+		/// <summary>
+		/// Stores the messages downloaded from the server, all in one transaction.
+		/// </summary>
+		public static Result SaveMessages(List<Message> messages)
+		{
+			Result r = new Result { Code = "1", Msg = "" };
+			using (SqliteConnection currentDbCon = new SqliteConnection(@"Data Source=" + Global.DatabaseFilePath))
+			{
+				currentDbCon.Open();
+				SqliteTransaction trans = currentDbCon.BeginTransaction();
+				using (SqliteCommand cmd = currentDbCon.CreateCommand())
+				{
+					string sSql = "INSERT INTO TbMessages (MessageID,WorkerNumber,MessageTitle,MessageDescription,MessageHTML,MessageDate,FlagPrivate,FlagRead) VALUES (@MessageID,@WorkerNumber,@MessageTitle,@MessageDescription,@MessageHTML,@MessageDate,@FlagPrivate,@FlagRead)";
+					cmd.CommandText = sSql;
+					cmd.Transaction = trans;
+					try
+					{
+						foreach (Message m in messages)
+						{
+							cmd.Parameters.Clear();
+							cmd.Parameters.AddWithValue("@MessageID", m.MessageID);
+							cmd.Parameters.AddWithValue("@WorkerNumber", m.WorkerNumber);
+							cmd.Parameters.AddWithValue("@MessageTitle", m.MessageTitle);
+							cmd.Parameters.AddWithValue("@MessageDescription", m.MessageDescription);
+							cmd.Parameters.AddWithValue("@MessageHTML", m.MessageHTML);
+							// Stored as yyyyMMddHHmmss, the form DateFromDB reads back.
+							cmd.Parameters.AddWithValue("@MessageDate", m.MessageDate.ToString("yyyyMMddHHmmss"));
+							cmd.Parameters.AddWithValue("@FlagPrivate", m.FlagPrivate ? 1 : 0);
+							cmd.Parameters.AddWithValue("@FlagRead", m.FlagRead ? 1 : 0);
+							cmd.ExecuteNonQuery();
+						}
+					}
+					catch (Exception ex)
+					{
+						try
+						{
+							trans.Rollback();
+						}
+						catch (Exception exc)
+						{
+							Console.WriteLine("*** ERROR DATABASE Rollback(): " + exc.Message);
+						}
+						r.Code = "-1";
+						r.Msg = "Failed to execute the query '" + sSql + "'. " + ex.Message;
+						System.Console.WriteLine("*** ERROR DATABASE SaveMessages(): " + r.Msg);
+						currentDbCon.Close();
+						return r;
+					}
+				}
+				trans.Commit();
+				currentDbCon.Close();
+			}
+			return r;
+		}
+
+		/// <summary>
+		/// Marks a message as read.
+		/// </summary>
+		public static Result UpdateMessage(int id)
+		{
+			Result r = new Result { Code = "1", Msg = "" };
+			using (SqliteConnection currentDbCon = new SqliteConnection(@"Data Source=" + Global.DatabaseFilePath))
+			{
+				currentDbCon.Open();
+				using (SqliteCommand cmd = currentDbCon.CreateCommand())
+				{
+					string sSql = "UPDATE TbMessages SET FlagRead=1 WHERE MessageID=@MessageID";
+					cmd.CommandText = sSql;
+					cmd.Parameters.AddWithValue("@MessageID", id);
+					try
+					{
+						int nRows = cmd.ExecuteNonQuery();
+						if (nRows == 0)
+						{
+							r.Code = "-1";
+							r.Msg = "The query '" + sSql + "' has updated no rows in the table TbMessages.";
+							System.Console.WriteLine("*** ERROR DATABASE UpdateMessage(): " + r.Msg);
+						}
+					}
+					catch (Exception ex)
+					{
+						r.Code = "-1";
+						r.Msg = "Failed to execute the query '" + sSql + "'. " + ex.Message;
+						System.Console.WriteLine("*** ERROR DATABASE UpdateMessage(): " + r.Msg);
+					}
+				}
+				currentDbCon.Close();
+			}
+			return r;
 		}
 	}
 }

@@ -19,5 +19,13 @@ namespace ProjectHours.Shared
                 w.WriteLine("{0} ==> {1}", System.DateTime.Now.ToString(new System.Globalization.CultureInfo("it-IT")), error);
             }
         }
+
+        /// <summary>
+        /// Appends a debug line to the same file as ErrorLog, for callers that hold no context.
+        /// </summary>
+        public static void DebugInFile(string message)
+        {
+            ErrorLog(Android.App.Application.Context, message);
+        }
     }
 }

@@ -1,0 +1,8 @@
+namespace ProjectHours.Shared
+{
+    public class ApiResponse
+    {
+        public string Status { get; set; }
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ProjectHours.Shared
+{
+    public class AuthenticationRequest
+    {
+        public string WorkerNumber { get; set; }
+        public string Token { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace ProjectHours.Shared
+{
+    public class HistoryManagerRegistrations
+    {
+        public ApiResponse Auth { get; set; }
+        public List<HistoryManagerRegistration> ManagerRegistrations { get; set; }
+    }
+}

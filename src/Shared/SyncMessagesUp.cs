@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace ProjectHours.Shared
+{
+    public class SyncMessagesUp
+    {
+        public AuthenticationRequest Auth { get; set; }
+        public List<int> MessagesIDs { get; set; }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for Mono.Android's Android.Net: connectivity (the device can go offline) and Uri.
+using Android.StandIn;
+
+namespace Android.Net
+{
+    public enum ConnectivityType { Mobile = 0, Wifi = 1 }
+
+    public class ConnectivityManager : Java.Lang.Object
+    {
+        /// <summary>Null while the device is offline.</summary>
+        public NetworkInfo ActiveNetworkInfo => Host.Online ? new NetworkInfo() : null;
+    }
+
+    public class NetworkInfo : Java.Lang.Object
+    {
+        public ConnectivityType Type => ConnectivityType.Wifi;
+    }
+
+    public class Uri : Java.Lang.Object
+    {
+        readonly string text;
+
+        Uri(string text) { this.text = text; }
+
+        public static Uri Parse(string uriString) => new Uri(uriString);
+
+        public override string ToString() => text;
+    }
+}
