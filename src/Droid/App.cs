@@ -13,6 +13,8 @@ namespace ProjectHours.Droid
     /// </summary>
     public class App
     {
+        static Android.Content.Context Context => Android.App.Application.Context;
+
         public event EventHandler<ServiceConnectedEventArgs> SynchronizeServiceConnected = delegate { };
 
         /// <summary>

@@ -63,7 +63,8 @@ namespace Android.App
         /// <summary>The activity's content view, as the device and tests see it.</summary>
         public View ContentView => contentView;
 
-        internal IMenu OptionsMenu => optionsMenu;
+        /// <summary>The options menu as last built, shown in the action bar.</summary>
+        public Menu OptionsMenu => optionsMenu;
 
         protected virtual void OnCreate(Bundle savedInstanceState) => created = true;
 

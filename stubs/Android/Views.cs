@@ -297,6 +297,9 @@ namespace Android.Views
         public IMenuItem GetItem(int index) => items[index];
 
         public IEnumerable<IMenuItem> Items => items;
+
+        /// <summary>The action bar's up button, as an item of the options menu.</summary>
+        public static IMenuItem HomeItem(Context context) => new MenuItem(context) { ItemId = Android.Resource.Id.Home };
     }
 
     public class MenuItem : Java.Lang.Object, IMenuItem

@@ -85,6 +85,7 @@ namespace Android.StandIn
             Online = true;
             MessagingToken = NewToken();
             Looper = new Looper();
+            idlePoolThreadsBusy = BusyPoolThreads();
         }
 
         /// <summary>Starts the activity marked MainLauncher, as the launcher does.</summary>
@@ -479,16 +480,24 @@ namespace Android.StandIn
 
         // ---------- Waiting ----------
 
-        /// <summary>Waits until the UI thread and the thread pool have been quiet for a while.</summary>
+        // Pool threads the process already kept busy before the app started (a test runner's own).
+        static int idlePoolThreadsBusy;
+
+        static int BusyPoolThreads()
+        {
+            ThreadPool.GetAvailableThreads(out int workers, out _);
+            ThreadPool.GetMaxThreads(out int maxWorkers, out _);
+            return maxWorkers - workers;
+        }
+
+        /// <summary>Waits until the UI thread and the app's pool threads have been quiet for a while.</summary>
         public static bool Settle(int quietMillis = 300, int timeoutMillis = 20000)
         {
             var watch = System.Diagnostics.Stopwatch.StartNew();
             long quietSince = -1;
             while (watch.ElapsedMilliseconds < timeoutMillis)
             {
-                ThreadPool.GetAvailableThreads(out int workers, out _);
-                ThreadPool.GetMaxThreads(out int maxWorkers, out _);
-                bool quiet = Looper.WaitIdle(0) && workers == maxWorkers;
+                bool quiet = Looper.WaitIdle(0) && BusyPoolThreads() <= idlePoolThreadsBusy;
                 if (!quiet)
                     quietSince = -1;
                 else if (quietSince < 0)

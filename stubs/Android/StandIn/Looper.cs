@@ -60,7 +60,7 @@ namespace Android.StandIn
                 done.Wait();
             }
             if (error != null)
-                throw new InvalidOperationException(error.Message, error);
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         /// <summary>Waits until no work is due now and none is running.</summary>
