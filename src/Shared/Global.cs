@@ -10,7 +10,8 @@ namespace ProjectHours.Shared
 {
     public class Global
     {
-        public static string ClientApi = "http://203.0.113.10/ProjectHours/";
+        // PROJECTHOURS_API points the app at another office address (the stand-in on this machine).
+        public static string ClientApi = Environment.GetEnvironmentVariable("PROJECTHOURS_API") ?? "http://203.0.113.10/ProjectHours/";
         public static string ClientImagesFolder = "Images/Registrations/";
 
 

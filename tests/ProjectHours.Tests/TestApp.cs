@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Android.StandIn;
 using Mono.Data.Sqlite;
+using ProjectHours.Server;
 using ProjectHours.Shared;
 using Xunit;
 
@@ -15,8 +18,23 @@ namespace ProjectHours.Tests
     /// </summary>
     public static class TestApp
     {
+        static int restingPoolThreads = int.MaxValue;
+
+        static int BusyPoolThreads()
+        {
+            System.Threading.ThreadPool.GetAvailableThreads(out int workers, out _);
+            System.Threading.ThreadPool.GetMaxThreads(out int maxWorkers, out _);
+            return maxWorkers - workers;
+        }
+
         public static void Reset()
         {
+            // What the last test left running on the pool (a stopped office) ends first, so that
+            // the device counts only the app's own work when it waits for the app to be quiet.
+            int busy = BusyPoolThreads();
+            for (int i = 0; i < 50 && (busy = BusyPoolThreads()) > restingPoolThreads; i++)
+                System.Threading.Thread.Sleep(20);
+            restingPoolThreads = Math.Min(restingPoolThreads, busy);
             Host.Start(typeof(Database).Assembly);
             SqliteConnection.ClearAllPools();
             File.Delete(Global.DatabaseFilePath);
@@ -34,6 +52,38 @@ namespace ProjectHours.Tests
         {
             Reset();
             Assert.True(Global.CopyDatabase(new Android.App.Activity()));
+        }
+
+        /// <summary>The office stand-in on a free local port, with the app pointed at it.</summary>
+        public static OfficeServer StartOffice()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var office = new OfficeServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
+            office.Start(port);
+            Global.ClientApi = office.BaseUrl;
+            return office;
+        }
+
+        /// <summary>A fresh install started on the device, up to the login screen.</summary>
+        public static Device.Device StartDevice()
+        {
+            Reset();
+            var device = new Device.Device(typeof(Database).Assembly);
+            device.Execute("wait 0");
+            return device;
+        }
+
+        /// <summary>Signs in through the login screen, as the user does.</summary>
+        public static Device.Device SignInOnDevice(string workerNumber)
+        {
+            Device.Device device = StartDevice();
+            device.Execute("type txtWorkerNumber " + workerNumber);
+            device.Execute("type txtPassword " + workerNumber);
+            device.Execute("tap btnLogin");
+            return device;
         }
 
         public static void Execute(string sql)
