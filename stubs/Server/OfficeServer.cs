@@ -30,6 +30,7 @@ namespace ProjectHours.Server
         readonly List<Route> _routes;
         OfficeState _state = new OfficeState();
         DateTime? _stateFileStamp; // last write time of the state file when this server last read or wrote it
+        DateTime _dataFileStamp; // last write time of the data file when this server read it
         HttpListener _listener;
         Thread _acceptLoop;
 
@@ -38,6 +39,7 @@ namespace ProjectHours.Server
             DataPath = dataPath ?? throw new ArgumentNullException(nameof(dataPath));
             StatePath = statePath;
             Data = OfficeData.Load(dataPath);
+            _dataFileStamp = File.GetLastWriteTimeUtc(dataPath);
             ReloadStateIfChanged(throwOnError: true);
             _routes = new List<Route>
             {
@@ -57,8 +59,8 @@ namespace ProjectHours.Server
 
         public string DataPath { get; }
         public string StatePath { get; }
-        /// <summary>The office's data as read from the data file.</summary>
-        public OfficeData Data { get; }
+        /// <summary>The office's data as read from the data file (read again when the file changes).</summary>
+        public OfficeData Data { get; private set; }
         public int Port { get; private set; }
         public string BaseUrl => "http://127.0.0.1:" + Port + "/ProjectHours/";
         /// <summary>Receives one line per request when set (the console program prints them).</summary>
@@ -165,6 +167,7 @@ namespace ProjectHours.Server
                     continue;
                 lock (_sync)
                 {
+                    ReloadDataIfChanged();
                     ReloadStateIfChanged(false);
                     reply = route.Handle(body, args);
                 }
@@ -212,6 +215,23 @@ namespace ProjectHours.Server
         /// Loads the state file when it changed since this server last read or wrote it, and
         /// forgets the state when the file was deleted (every session token becomes invalid).
         /// </summary>
+        void ReloadDataIfChanged()
+        {
+            DateTime stamp = File.GetLastWriteTimeUtc(DataPath);
+            if (stamp == _dataFileStamp)
+                return;
+            try
+            {
+                Data = OfficeData.Load(DataPath);
+                _dataFileStamp = stamp;
+                Log?.Invoke("data file " + DataPath + " changed: read again");
+            }
+            catch (Exception ex) when (ex is JsonException || ex is IOException || ex is InvalidDataException)
+            {
+                Log?.Invoke("data file " + DataPath + " unreadable, kept the data in memory: " + ex.Message);
+            }
+        }
+
         void ReloadStateIfChanged(bool throwOnError)
         {
             if (StatePath == null)

@@ -99,6 +99,19 @@ namespace ProjectHours.Tests
             }
         }
 
+        public static long Count(string table)
+        {
+            using (var connection = new SqliteConnection("Data Source=" + Global.DatabaseFilePath))
+            {
+                connection.Open();
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT COUNT(*) FROM " + table;
+                    return (long)command.ExecuteScalar();
+                }
+            }
+        }
+
         public static Worker SignIn(string number = "1001", bool siteManager = false)
         {
             var worker = new Worker { WorkerNumber = number, Name = "Mario", Surname = "Rossi", Position = "OPERAIO", DailyHours = "8", SiteManagerMode = siteManager, Token = "token-" + number };
