@@ -136,11 +136,9 @@ namespace ProjectHours.Droid
                         })
                         .SetPositiveButton("Imposta", (fm, n) =>
                         {
-                            // The pattern is anchored only at the start. "#A1B2C3" passes, but so
-                            // does "#A1B2C3zz", and the whole trimmed text is stored. Input
-                            // without a leading '#' or with fewer than six hex digits shows an
-                            // error instead.
-                            if (Regex.IsMatch(input.Text.Trim(), "^#([A-Fa-f0-9]{6})"))
+                            // Only "#" and exactly six hex digits, such as "#A1B2C3", are
+                            // stored. Any other input shows an error instead.
+                            if (Regex.IsMatch(input.Text.Trim(), "^#([A-Fa-f0-9]{6})$"))
                                 Colors.MinorColor = input.Text.Trim();
                             else
                                 ShowError(null, "Valore inserito non valido.");
@@ -514,7 +512,7 @@ namespace ProjectHours.Droid
                 return;
             }
 
-            var registrations = Database.GetRegistrationsCount();
+            var registrations = Database.GetRegistrationsCount(-1);
             // A null count signals a local database read error, which is distinct from zero
             // pending entries.
             if (!registrations.HasValue)

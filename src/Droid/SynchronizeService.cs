@@ -10,6 +10,7 @@ using Android.Support.V4.App;
 using Android.Support.V4.Content;
 using Newtonsoft.Json;
 using ProjectHours.Shared;
+using Result = ProjectHours.Shared.Result;
 
 namespace ProjectHours.Droid
 {

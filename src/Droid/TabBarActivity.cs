@@ -42,7 +42,7 @@ namespace ProjectHours.Droid
                 tabs.AddTab(NewTab(Resource.String.tab_History, new Fragment()));
             }
             messagesTab = NewTab(Resource.String.tab_Messages, new MessagesActivity());
-            tabs.AddTab(NewTab(Resource.String.tab_Settings, new Fragment()));
+            tabs.AddTab(NewTab(Resource.String.tab_Settings, new SettingsActivity()));
 
             if (Database.GetOptions()?.MessagesEnabled == true)
                 AddTab();

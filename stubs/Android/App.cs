@@ -291,9 +291,10 @@ namespace Android.App
         /// <summary>As on Android, two pending intents are the same when their kind, request code and target match; extras do not count.</summary>
         public bool SameAs(PendingIntent other) => other != null && other.IsBroadcast == IsBroadcast && other.RequestCode == RequestCode && other.Intent.Component == Intent.Component && other.Intent.Action == Intent.Action;
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, requestCode, false);
+        /// <summary>The system keeps its own copy of the intent, as Android does.</summary>
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent.Copy(), requestCode, false);
 
-        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent, requestCode, true);
+        public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent.Copy(), requestCode, true);
     }
 
     public abstract class Service : Context

@@ -104,6 +104,18 @@ namespace Android.Content
 
         public Intent() { }
 
+        Intent(Intent other)
+        {
+            Component = other.Component;
+            Action = other.Action;
+            Data = other.Data;
+            Type = other.Type;
+            Flags = other.Flags;
+            extras = new Dictionary<string, object>(other.extras);
+        }
+
+        internal Intent Copy() => new Intent(this);
+
         public Intent(Context packageContext, Type type) { Component = type; }
 
         public Intent(string action) { Action = action; }

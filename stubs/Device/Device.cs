@@ -22,9 +22,8 @@ namespace ProjectHours.Device
     public class Device
     {
         Activity lastActivity;
-        int toastsSeen, otherAppsSeen, crashesSeen;
+        int toastsSeen, otherAppsSeen, crashesSeen, postedSeen;
         readonly List<Dialog> dialogsSeen = new List<Dialog>();
-        Dictionary<int, Notification> notificationsSeen = new Dictionary<int, Notification>();
 
         /// <summary>Loads the app and starts its launcher activity.</summary>
         public Device(Assembly app)
@@ -193,7 +192,8 @@ namespace ProjectHours.Device
             string text = parts.Length > 1 ? parts[1] : "";
             OnUi(() =>
             {
-                View view = Require(parts[0]);
+                // "-" is the one shown field that has no id, such as the field of a dialog.
+                View view = parts[0] == "-" ? Roots().SelectMany(Shown).OfType<EditText>().FirstOrDefault(field => field.Id == 0) ?? throw new DeviceException("no field without an id on screen") : Require(parts[0]);
                 if (view is MaterialSearchView search)
                     search.SetQuery(text, false);
                 else if (view is TextView field)
@@ -409,9 +409,10 @@ namespace ProjectHours.Device
             foreach (string toast in Host.Toasts.Skip(toastsSeen))
                 lines.Add("→ toast: " + toast);
             toastsSeen = Host.Toasts.Count;
-            foreach (var notification in Host.Notifications.Where(n => !notificationsSeen.TryGetValue(n.Key, out Notification seen) || seen != n.Value))
-                lines.Add("→ notification " + notification.Key + ": " + notification.Value);
-            notificationsSeen = new Dictionary<int, Notification>(Host.Notifications);
+            var posted = Host.Posted.ToList();
+            foreach (var notification in posted.Skip(postedSeen))
+                lines.Add("→ notification " + notification.Id + ": " + notification.Notification);
+            postedSeen = posted.Count;
             foreach (Android.Content.Intent intent in Host.OtherApps.Skip(otherAppsSeen))
                 lines.Add("→ another app: " + intent);
             otherAppsSeen = Host.OtherApps.Count;

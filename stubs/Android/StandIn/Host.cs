@@ -3,6 +3,7 @@
 // toasts, and plays connectivity and Firebase. The device (stubs/Device) and the tests drive it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -49,6 +50,9 @@ namespace Android.StandIn
         public static readonly List<Dialog> Dialogs = new List<Dialog>();
         public static readonly List<string> Toasts = new List<string>();
         public static readonly SortedDictionary<int, Notification> Notifications = new SortedDictionary<int, Notification>();
+
+        /// <summary>Every notification posted, in order, with its id.</summary>
+        public static readonly List<(int Id, Notification Notification)> Posted = new List<(int, Notification)>();
         public static readonly Dictionary<string, NotificationChannel> Channels = new Dictionary<string, NotificationChannel>();
         public static readonly List<(long At, PendingIntent Operation)> Alarms = new List<(long, PendingIntent)>();
 
@@ -77,12 +81,15 @@ namespace Android.StandIn
                 Dialogs.Clear();
                 Toasts.Clear();
                 Notifications.Clear();
+                Posted.Clear();
                 Channels.Clear();
                 Alarms.Clear();
                 OtherApps.Clear();
                 Popup = null;
             }
             Online = true;
+            // The app's culture follows the device's locale, as Xamarin.Android sets it.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo(Locale.Language + "-" + Locale.Country);
             MessagingToken = NewToken();
             Looper = new Looper();
             idlePoolThreadsBusy = BusyPoolThreads();
@@ -168,12 +175,10 @@ namespace Android.StandIn
 
         static void Launch(Intent intent, Activity from, Fragment fromFragment, int requestCode)
         {
-            Activity previous = CurrentActivity;
             if (intent.Flags.HasFlag(ActivityFlags.ClearTask) && intent.Flags.HasFlag(ActivityFlags.NewTask))
             {
                 foreach (Activity old in Activities.AsEnumerable().Reverse())
                     Destroy(old);
-                previous = null;
             }
             else if (intent.Flags.HasFlag(ActivityFlags.ClearTop) && Activities.Any(a => a.GetType() == intent.Component))
             {
@@ -181,11 +186,10 @@ namespace Android.StandIn
                 foreach (Activity above in Activities.SkipWhile(a => a != target).Skip(1).Reverse())
                     Destroy(above);
                 Destroy(target);
-                previous = null;
             }
             else
             {
-                previous?.PerformPause();
+                CurrentActivity?.PerformPause();
             }
 
             var activity = (Activity)Activator.CreateInstance(intent.Component);
@@ -198,22 +202,25 @@ namespace Android.StandIn
             }
             lock (gate) stack.Add(activity);
             activity.PerformCreate(null);
-            if (!activity.finishing)
+            if (activity.finishing)
+                return;
+            StartAndResume(activity);
+            // The ones below are hidden now: they stop, and those marked NoHistory are gone.
+            foreach (Activity below in Activities.Where(a => a != activity && a.started))
             {
-                StartAndResume(activity);
-                if (previous != null && previous != activity)
-                {
-                    Stop(previous);
-                    if (previous.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true)
-                        Destroy(previous);
-                }
+                Stop(below);
+                if (below.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true)
+                    Destroy(below);
             }
         }
 
         static void StartAndResume(Activity activity)
         {
-            activity.PerformStart();
-            (activity as FragmentActivity)?.SupportFragmentManager.DispatchStart();
+            if (!activity.started)
+            {
+                activity.PerformStart();
+                (activity as FragmentActivity)?.SupportFragmentManager.DispatchStart();
+            }
             activity.PerformResume();
             BuildOptionsMenu(activity);
         }
@@ -345,7 +352,11 @@ namespace Android.StandIn
 
         public static void Notify(int id, Notification notification)
         {
-            lock (gate) Notifications[id] = notification;
+            lock (gate)
+            {
+                Notifications[id] = notification;
+                Posted.Add((id, notification));
+            }
         }
 
         /// <summary>The user taps a notification: its content intent runs, and auto-cancel removes it.</summary>
