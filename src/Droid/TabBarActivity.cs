@@ -39,7 +39,7 @@ namespace ProjectHours.Droid
             }
             else
             {
-                tabs.AddTab(NewTab(Resource.String.tab_History, new Fragment()));
+                tabs.AddTab(NewTab(Resource.String.tab_History, new HistoryActivity()));
             }
             messagesTab = NewTab(Resource.String.tab_Messages, new MessagesActivity());
             tabs.AddTab(NewTab(Resource.String.tab_Settings, new SettingsActivity()));
