@@ -19,7 +19,7 @@ namespace ProjectHours.Droid
     {
         TabLayout tabs;
         TabLayout.Tab messagesTab;
-        Fragment registrations;
+        ManagerRegistrationsActivity registrations;
         Fragment current;
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -33,7 +33,7 @@ namespace ProjectHours.Droid
 
             if (Database.GetWorker().SiteManagerMode)
             {
-                registrations = new Fragment();
+                registrations = new ManagerRegistrationsActivity();
                 tabs.AddTab(NewTab(Resource.String.tab_Registrations, registrations));
                 tabs.AddTab(NewTab(Resource.String.tab_History, new Fragment()));
             }
@@ -107,6 +107,11 @@ namespace ProjectHours.Droid
         /// </summary>
         public void UpdateTabRegistrations()
         {
+            if (registrations == null)
+                return;
+            registrations.loadData = true;
+            if (registrations.View != null)
+                registrations.LoadScreen();
         }
     }
 }

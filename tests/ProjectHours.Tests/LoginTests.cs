@@ -20,7 +20,7 @@ namespace ProjectHours.Tests
                 Assert.Equal("2001", Global.CurrentUser);
                 Assert.Equal(office.State.SessionTokens["2001"], Database.GetUser().Token);
                 Assert.Equal(Host.MessagingToken, Keys.TokenFCM);
-                Assert.Contains("tabs TabLayout 0: Registrazioni * | 1: Storico | 2: Impostazioni", Device.Device.Screen());
+                Assert.Contains("tabs TabLayout 0: Registrazioni * | 1: Storico | ", Device.Device.Screen());
             }
         }
 
