@@ -217,6 +217,43 @@ namespace Android.App
         public override string Describe() => base.Describe().Replace("dialog", "date picker") + " " + DatePicker.Describe();
     }
 
+    public class TimePickerDialog : Dialog
+    {
+        public class TimeSetEventArgs : EventArgs
+        {
+            public TimeSetEventArgs(int hourOfDay, int minute)
+            {
+                HourOfDay = hourOfDay;
+                Minute = minute;
+            }
+
+            public int HourOfDay { get; }
+            public int Minute { get; }
+        }
+
+        readonly EventHandler<TimeSetEventArgs> callBack;
+        int hour, minute;
+
+        public TimePickerDialog(Context context, EventHandler<TimeSetEventArgs> callBack, int hourOfDay, int minute, bool is24HourView)
+        {
+            owner = context as Activity;
+            this.callBack = callBack;
+            hour = hourOfDay;
+            this.minute = minute;
+        }
+
+        /// <summary>The user sets a time and confirms.</summary>
+        public void PickTime(int hourOfDay, int minuteOfHour)
+        {
+            hour = hourOfDay;
+            minute = minuteOfHour;
+            Dismiss();
+            callBack?.Invoke(this, new TimeSetEventArgs(hour, minute));
+        }
+
+        public override string Describe() => base.Describe().Replace("dialog", "time picker") + " " + hour.ToString("00") + ":" + minute.ToString("00");
+    }
+
     public class Notification : Java.Lang.Object
     {
         public NotificationFlags Flags { get; set; }

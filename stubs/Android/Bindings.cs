@@ -16,6 +16,12 @@ namespace Android
         {
             public const int Home = 16908332;
         }
+
+        public static class Layout
+        {
+            public const int SimpleListItem1 = 17367043;
+            public const int SimpleSpinnerItem = 17367048;
+        }
     }
 }
 

@@ -95,6 +95,7 @@ namespace Android.Content
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionSend = "android.intent.action.SEND";
         public const string ActionChooser = "android.intent.action.CHOOSER";
+        public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string ExtraEmail = "android.intent.extra.EMAIL";
         public const string ExtraSubject = "android.intent.extra.SUBJECT";
         public const string ExtraIntent = "android.intent.extra.INTENT";

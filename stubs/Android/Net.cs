@@ -1,4 +1,5 @@
 // Stand-in for Mono.Android's Android.Net: connectivity (the device can go offline) and Uri.
+using System;
 using Android.StandIn;
 
 namespace Android.Net
@@ -23,6 +24,9 @@ namespace Android.Net
         Uri(string text) { this.text = text; }
 
         public static Uri Parse(string uriString) => new Uri(uriString);
+
+        /// <summary>The decoded path: /sdcard/photo.jpg of file:///sdcard/photo.jpg.</summary>
+        public string Path => System.Uri.TryCreate(text, UriKind.Absolute, out System.Uri uri) ? uri.LocalPath : text;
 
         public override string ToString() => text;
     }

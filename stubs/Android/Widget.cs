@@ -219,7 +219,7 @@ namespace Android.Widget
         {
             if (Adapter == null || position < 0 || position >= Adapter.Count)
                 throw new ArgumentOutOfRangeException(nameof(position));
-            if (ItemClick == null)
+            if (ItemClick == null || !Enabled)
                 return false;
             ItemClick(this, new ItemClickEventArgs(this, null, position, Adapter.GetItemId(position)));
             return true;
@@ -240,6 +240,32 @@ namespace Android.Widget
         public ListView(Context context) : base(context) { }
 
         public int DividerHeight { get; set; } = 1;
+    }
+
+    /// <summary>A drop-down choice: a tap on one of its rows selects it.</summary>
+    public class Spinner : AdapterView
+    {
+        public Spinner(Context context) : base(context) { }
+
+        public int SelectedItemPosition { get; private set; }
+
+        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
+
+        public void SetSelection(int position)
+        {
+            SelectedItemPosition = position;
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(position));
+        }
+
+        public override bool PerformItemClick(int position)
+        {
+            if (Adapter == null || position < 0 || position >= Adapter.Count)
+                throw new ArgumentOutOfRangeException(nameof(position));
+            if (!Enabled)
+                return false;
+            SetSelection(position);
+            return true;
+        }
     }
 
     public class DatePicker : FrameLayout

@@ -90,13 +90,15 @@ namespace ProjectHours.Device
             switch (command)
             {
                 case "screen": return Screen();
-                case "tap": OnUi(() => Require(argument).PerformClick()); return "tapped " + argument;
+                case "tap": return Tap(argument);
                 case "type": return Type(argument);
                 case "item": return Item(argument);
                 case "menu": return Menu(argument);
                 case "popup": return Popup(argument);
                 case "dialog": return DialogButton(argument);
                 case "date": return PickDate(argument);
+                case "time": return PickTime(argument);
+                case "pick": return Pick(argument);
                 case "refresh": OnUi(() => Require<SwipeRefreshLayout>(argument).PullToRefresh()); return "pulled " + argument + " to refresh";
                 case "back": OnUi(Host.Back); return "back";
                 case "tab": return Tab(argument);
@@ -194,6 +196,8 @@ namespace ProjectHours.Device
             {
                 // "-" is the one shown field that has no id, such as the field of a dialog.
                 View view = parts[0] == "-" ? Roots().SelectMany(Shown).OfType<EditText>().FirstOrDefault(field => field.Id == 0) ?? throw new DeviceException("no field without an id on screen") : Require(parts[0]);
+                if (!view.Enabled)
+                    throw new DeviceException(parts[0] + " is disabled");
                 if (view is MaterialSearchView search)
                     search.SetQuery(text, false);
                 else if (view is TextView field)
@@ -204,13 +208,21 @@ namespace ProjectHours.Device
             return "typed \"" + text + "\" in " + parts[0];
         }
 
+        string Tap(string name)
+        {
+            bool done = false;
+            OnUi(() => done = Require(name).PerformClick());
+            return "tapped " + name + (done ? "" : " (nothing happened)");
+        }
+
         string Item(string argument)
         {
             string[] parts = argument.Split(' ');
             if (parts.Length != 2)
                 throw new DeviceException("item ID POSITION");
-            OnUi(() => Require<AdapterView>(parts[0]).PerformItemClick(int.Parse(parts[1])));
-            return "chose item " + parts[1] + " of " + parts[0];
+            bool done = false;
+            OnUi(() => done = Require<AdapterView>(parts[0]).PerformItemClick(int.Parse(parts[1])));
+            return "chose item " + parts[1] + " of " + parts[0] + (done ? "" : " (nothing happened)");
         }
 
         string Menu(string name)
@@ -257,6 +269,24 @@ namespace ProjectHours.Device
             if (!picked)
                 throw new DeviceException("the date picker refuses " + argument);
             return "picked " + argument;
+        }
+
+        string PickTime(string argument)
+        {
+            var picker = Host.Dialogs.LastOrDefault() as TimePickerDialog ?? throw new DeviceException("no time picker open");
+            TimeSpan time = TimeSpan.ParseExact(argument, "hh\\:mm", CultureInfo.InvariantCulture);
+            OnUi(() => picker.PickTime(time.Hours, time.Minutes));
+            return "picked " + argument;
+        }
+
+        /// <summary>The app that was asked for a file (the gallery) answers with this one.</summary>
+        static string Pick(string path)
+        {
+            string full = Path.GetFullPath(path);
+            if (!File.Exists(full))
+                throw new DeviceException("no file " + full);
+            Host.AnswerOtherApp(Result.Ok, new Android.Content.Intent().SetData(Android.Net.Uri.Parse(new Uri(full).AbsoluteUri)));
+            return "picked " + full;
         }
 
         string Tab(string argument)
@@ -365,7 +395,10 @@ namespace ProjectHours.Device
             {
                 int row = 0;
                 foreach (View item in list.Rows())
-                    text.AppendLine(new string(' ', depth * 2) + "[" + row++ + "] " + Row(item));
+                {
+                    bool selected = list is Spinner spinner && spinner.SelectedItemPosition == row;
+                    text.AppendLine(new string(' ', depth * 2) + "[" + row++ + "] " + Row(item) + (selected ? " *" : ""));
+                }
                 if (row == 0)
                     text.AppendLine(new string(' ', depth * 2) + "(no rows)");
                 return;

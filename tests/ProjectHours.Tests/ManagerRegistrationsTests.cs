@@ -21,7 +21,7 @@ namespace ProjectHours.Tests
                 Assert.Contains("Sincronizzazione completata.", Device.Device.Screen());
                 Assert.Equal(DateTime.Today, Database.GetLastSyncDate());
                 device.Execute("dialog positive");
-                SavePendingGroup(8.5m, 4m, 3m);
+                TestApp.SavePendingGroup(8.5m, 4m, 3m);
 
                 device.Execute("refresh swipe_refresher");
                 string bySite = Device.Device.Screen();
@@ -66,7 +66,7 @@ namespace ProjectHours.Tests
             {
                 Device.Device device = TestApp.SignInOnDevice("2001");
                 device.Execute("dialog positive");
-                SavePendingGroup(8, 4, 3);
+                TestApp.SavePendingGroup(8, 4, 3);
 
                 device.Execute("menu menu_sync");
                 device.Execute("dialog positive");
@@ -99,25 +99,5 @@ namespace ProjectHours.Tests
         }
 
         static void SetLastSync(DateTime day) => TestApp.Execute("UPDATE TbUser SET LastSyncDate='" + day.ToString("yyyyMMdd") + "' WHERE IsLogin=1");
-
-        /// <summary>A group saved on the device and not sent yet, as the new registration screen saves it.</summary>
-        static void SavePendingGroup(decimal first, decimal second, decimal tool)
-        {
-            int id = Database.GetLastUserRegistrationID() + 1;
-            var workers = new List<WorkerRegistration>();
-            foreach (var (number, hours) in new[] { ("1002", first), ("1003", second) })
-            {
-                var registration = new WorkerRegistration { WorkerNumber = number, RegistrationDate = DateTime.Today, WorkedHours = hours + 0.00m, UserRegistrationID = id, StatusID = -1 };
-                registration.ConstructionSite.ConstructionSiteCode = "012001000000";
-                registration.WorkingPhase.WorkingPhaseCode = "012001002000";
-                registration.Cost.CostCode = "ORD";
-                workers.Add(registration);
-            }
-            var toolRegistration = new ToolRegistration { WorkerNumber = "2001", RegistrationDate = DateTime.Today, WorkedHours = tool + 0.00m, UserRegistrationID = id, StatusID = -1 };
-            toolRegistration.ConstructionSite.ConstructionSiteCode = "012001000000";
-            toolRegistration.WorkingPhase.WorkingPhaseCode = "012001002000";
-            toolRegistration.Tool.ToolCode = "GRU01";
-            Assert.Equal("1", Database.SaveManagerRegistration(workers, new List<ToolRegistration> { toolRegistration }).Code);
-        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -97,6 +98,26 @@ namespace ProjectHours.Tests
                     command.ExecuteNonQuery();
                 }
             }
+        }
+
+        /// <summary>A group saved on the device and not sent yet, as the new registration screen saves it.</summary>
+        public static void SavePendingGroup(decimal first, decimal second, decimal tool)
+        {
+            int id = Database.GetLastUserRegistrationID() + 1;
+            var workers = new List<WorkerRegistration>();
+            foreach (var (number, hours) in new[] { ("1002", first), ("1003", second) })
+            {
+                var registration = new WorkerRegistration { WorkerNumber = number, RegistrationDate = DateTime.Today, WorkedHours = hours + 0.00m, UserRegistrationID = id, StatusID = -1 };
+                registration.ConstructionSite.ConstructionSiteCode = "012001000000";
+                registration.WorkingPhase.WorkingPhaseCode = "012001002000";
+                registration.Cost.CostCode = "ORD";
+                workers.Add(registration);
+            }
+            var toolRegistration = new ToolRegistration { WorkerNumber = "2001", RegistrationDate = DateTime.Today, WorkedHours = tool + 0.00m, UserRegistrationID = id, StatusID = -1 };
+            toolRegistration.ConstructionSite.ConstructionSiteCode = "012001000000";
+            toolRegistration.WorkingPhase.WorkingPhaseCode = "012001002000";
+            toolRegistration.Tool.ToolCode = "GRU01";
+            Assert.Equal("1", Database.SaveManagerRegistration(workers, new List<ToolRegistration> { toolRegistration }).Code);
         }
 
         public static long Count(string table)

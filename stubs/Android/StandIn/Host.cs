@@ -85,6 +85,7 @@ namespace Android.StandIn
                 Channels.Clear();
                 Alarms.Clear();
                 OtherApps.Clear();
+                awaitingResult = null;
                 Popup = null;
             }
             Online = true;
@@ -165,7 +166,12 @@ namespace Android.StandIn
         {
             if (intent.Component == null)
             {
-                lock (gate) OtherApps.Add(intent);
+                lock (gate)
+                {
+                    OtherApps.Add(intent);
+                    if (requestCode >= 0)
+                        awaitingResult = (from, fromFragment, requestCode);
+                }
                 return;
             }
             if (!typeof(Activity).IsAssignableFrom(intent.Component))
@@ -266,6 +272,26 @@ namespace Android.StandIn
                 }
                 if (wasTop && top != null && !top.finishing)
                     StartAndResume(top);
+            });
+        }
+
+        static (Activity Activity, Fragment Fragment, int RequestCode)? awaitingResult;
+
+        /// <summary>The other app that was started for a result answers it (a picked file, say).</summary>
+        public static void AnswerOtherApp(Result resultCode, Intent data)
+        {
+            (Activity Activity, Fragment Fragment, int RequestCode) to;
+            lock (gate)
+            {
+                to = awaitingResult ?? throw new InvalidOperationException("No other app was asked for a result");
+                awaitingResult = null;
+            }
+            Looper.Post(() =>
+            {
+                if (to.Fragment != null)
+                    to.Fragment.OnActivityResult(to.RequestCode, (int)resultCode, data);
+                else
+                    to.Activity.PerformActivityResult(to.RequestCode, resultCode, data);
             });
         }
 
