@@ -35,7 +35,7 @@ namespace ProjectHours.Droid
             {
                 registrations = new ManagerRegistrationsActivity();
                 tabs.AddTab(NewTab(Resource.String.tab_Registrations, registrations));
-                tabs.AddTab(NewTab(Resource.String.tab_History, new Fragment()));
+                tabs.AddTab(NewTab(Resource.String.tab_History, new ManagerHistoryActivity()));
             }
             else
             {
