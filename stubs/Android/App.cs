@@ -10,7 +10,7 @@ using Android.Views;
 
 namespace Android.App
 {
-    public enum Result { Canceled = 0, FirstUser = 1, Ok = -1 }
+    public enum Result { Canceled = 0, Ok = -1 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class ActivityAttribute : Attribute
@@ -58,8 +58,6 @@ namespace Android.App
 
         public virtual MenuInflater MenuInflater => new MenuInflater(this);
 
-        public bool IsFinishing => finishing;
-
         /// <summary>The activity's content view, as the device and tests see it.</summary>
         public View ContentView => contentView;
 
@@ -88,19 +86,7 @@ namespace Android.App
 
         public void InvalidateOptionsMenu() => Host.Looper.Post(() => Host.BuildOptionsMenu(this));
 
-        public void SetContentView(int layoutResID)
-        {
-            contentView = new LayoutInflater(this).Inflate(layoutResID, null);
-            OnContentChanged();
-        }
-
-        public void SetContentView(View view)
-        {
-            contentView = view;
-            OnContentChanged();
-        }
-
-        public virtual void OnContentChanged() { }
+        public void SetContentView(int layoutResID) => contentView = new LayoutInflater(this).Inflate(layoutResID, null);
 
         public T FindViewById<T>(int id) where T : View => contentView?.FindViewById<T>(id);
 
@@ -163,8 +149,6 @@ namespace Android.App
         internal Activity owner;
 
         public Window Window { get; } = new Window();
-
-        public bool IsShowing => Host.Dialogs.Contains(this);
 
         public void SetTitle(string title) => this.title = title;
 
@@ -305,8 +289,6 @@ namespace Android.App
         public void CreateNotificationChannel(NotificationChannel channel) => Host.Channels[channel.Id] = channel;
 
         public void Notify(int id, Notification notification) => Host.Notify(id, notification);
-
-        public void Cancel(int id) => Host.Notifications.Remove(id);
     }
 
     [Flags]

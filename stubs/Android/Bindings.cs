@@ -78,7 +78,6 @@ namespace Java.Util
             {
                 case CalendarField.HourOfDay: time = time.Date.AddHours(value).AddMinutes(time.Minute).AddSeconds(time.Second).AddMilliseconds(time.Millisecond); break;
                 case CalendarField.Minute: time = time.Date.AddHours(time.Hour).AddMinutes(value).AddSeconds(time.Second).AddMilliseconds(time.Millisecond); break;
-                case CalendarField.Second: time = time.Date.AddHours(time.Hour).AddMinutes(time.Minute).AddSeconds(value).AddMilliseconds(time.Millisecond); break;
                 default: throw new NotSupportedException(field.ToString());
             }
         }
@@ -183,8 +182,6 @@ namespace Com.Materialsearchview
 
         public string Query { get; private set; } = "";
 
-        public bool IsSearchOpen => Visibility == ViewStates.Visible;
-
         public void SetHint(string hint) => Hint = hint;
 
         public void SetSuggestions(string[] suggestions) { }
@@ -200,15 +197,6 @@ namespace Com.Materialsearchview
         {
             Visibility = ViewStates.Visible;
             searchListener?.OnSearchViewShown();
-        }
-
-        public void CloseSearch()
-        {
-            if (!IsSearchOpen)
-                return;
-            SetQuery("", false);
-            Visibility = ViewStates.Gone;
-            searchListener?.OnSearchViewClosed();
         }
 
         public void SetQuery(string query, bool submit)

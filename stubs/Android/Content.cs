@@ -151,8 +151,6 @@ namespace Android.Content
             }
         }
 
-        internal IReadOnlyDictionary<string, object> ExtraValues => extras;
-
         public Intent PutExtra(string name, int value) { extras[name] = value; return this; }
 
         public Intent PutExtra(string name, string value) { extras[name] = value; return this; }

@@ -129,14 +129,12 @@ namespace Android.Graphics
 
     public class Typeface : Java.Lang.Object
     {
-        public string Path { get; private set; }
-
         /// <summary>Throws for a font that is not among the app's assets, as Android does.</summary>
         public static Typeface CreateFromAsset(Android.Content.Res.AssetManager mgr, string path)
         {
             if (!File.Exists(System.IO.Path.Combine(Host.AppDirectory, "Assets", path)))
                 throw new Java.Lang.RuntimeException("Font asset not found " + path);
-            return new Typeface { Path = path };
+            return new Typeface();
         }
     }
 }

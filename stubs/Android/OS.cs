@@ -18,7 +18,7 @@ namespace Android.OS
         }
     }
 
-    public enum BuildVersionCodes { Lollipop = 21, M = 23, N = 24, O = 26, P = 28 }
+    public enum BuildVersionCodes { O = 26 }
 
     public sealed class Bundle : Java.Lang.Object
     {
@@ -32,20 +32,12 @@ namespace Android.OS
 
         public string GetString(string key) => values.TryGetValue(key, out object value) ? value as string : null;
 
-        public int GetInt(string key) => values.TryGetValue(key, out object value) && value is int number ? number : 0;
-
         public ICollection<string> KeySet() => values.Keys;
     }
 
     /// <summary>Posts to the UI thread's queue.</summary>
     public class Handler : Java.Lang.Object
     {
-        public bool Post(Action action)
-        {
-            Host.Looper.Post(action);
-            return true;
-        }
-
         public bool PostDelayed(Action action, long delayMillis)
         {
             Host.Looper.Post(action, delayMillis);

@@ -54,8 +54,6 @@ namespace Android.Support.V4.App
 
         public virtual void OnDestroyView() { }
 
-        public virtual void OnDestroy() { }
-
         public virtual void OnActivityResult(int requestCode, int resultCode, Intent data) { }
 
         public virtual void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater) { }
@@ -83,8 +81,6 @@ namespace Android.Support.V4.App
         internal readonly List<Fragment> added = new List<Fragment>();
 
         internal FragmentManager(FragmentActivity activity) { this.activity = activity; }
-
-        public IList<Fragment> Fragments => added.ToList();
 
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
 
@@ -139,14 +135,6 @@ namespace Android.Support.V4.App
             fragment.detached = true;
         }
 
-        internal void Remove(Fragment fragment)
-        {
-            Hide(fragment);
-            fragment.OnDestroy();
-            added.Remove(fragment);
-            fragment.activity = null;
-        }
-
         void Show(Fragment fragment)
         {
             if (activity.ContentView != null)
@@ -189,23 +177,6 @@ namespace Android.Support.V4.App
         public FragmentTransaction Add(int containerViewId, Fragment fragment)
         {
             operations.Add(() => manager.Add(containerViewId, fragment));
-            return this;
-        }
-
-        public FragmentTransaction Replace(int containerViewId, Fragment fragment)
-        {
-            operations.Add(() =>
-            {
-                foreach (Fragment old in manager.added.Where(f => f.containerId == containerViewId).ToList())
-                    manager.Remove(old);
-                manager.Add(containerViewId, fragment);
-            });
-            return this;
-        }
-
-        public FragmentTransaction Remove(Fragment fragment)
-        {
-            operations.Add(() => manager.Remove(fragment));
             return this;
         }
 
@@ -348,8 +319,6 @@ namespace Android.Support.V7.App
         public void SetSupportActionBar(Android.Support.V7.Widget.Toolbar toolbar)
         {
             SupportActionBar = toolbar == null ? null : new ToolbarActionBar(toolbar);
-            if (toolbar != null)
-                toolbar.ActionBarOf = this;
         }
     }
 
@@ -364,7 +333,6 @@ namespace Android.Support.V7.App
 
         public const int ButtonPositive = -1;
         public const int ButtonNegative = -2;
-        public const int ButtonNeutral = -3;
 
         public string Title => title;
         public string Message => message;
@@ -399,7 +367,7 @@ namespace Android.Support.V7.App
             if (items != null)
                 lines.AddRange(items.Select((item, i) => "  " + i + ": " + item));
             foreach (var button in buttons.OrderBy(b => -b.Key))
-                lines.Add("  [" + (button.Key == ButtonPositive ? "positive" : button.Key == ButtonNegative ? "negative" : "neutral") + "] " + button.Value.Label);
+                lines.Add("  [" + (button.Key == ButtonPositive ? "positive" : "negative") + "] " + button.Value.Label);
             return string.Join("\n", lines);
         }
 
@@ -442,9 +410,6 @@ namespace Android.Support.V7.Widget
 
         public string Title { get; set; }
 
-        /// <summary>The activity whose action bar this toolbar is: its options menu shows here.</summary>
-        public Android.App.Activity ActionBarOf { get; internal set; }
-
         public override string Describe() => Title != null ? "title \"" + Title + "\"" : null;
     }
 
@@ -455,10 +420,9 @@ namespace Android.Support.V7.Widget
         public PopupMenu(Context context, View anchor, int gravity, int popupStyleAttr, int popupStyleRes)
         {
             this.context = context;
-            Anchor = anchor ?? throw new ArgumentNullException(nameof(anchor));
+            if (anchor == null)
+                throw new ArgumentNullException(nameof(anchor));
         }
-
-        public View Anchor { get; }
 
         public IMenu Menu { get; } = new Android.Views.Menu();
 
@@ -505,8 +469,6 @@ namespace Android.Support.Design.Widget
 
             public int Position => parent?.tabs.IndexOf(this) ?? -1;
 
-            public bool IsSelected => parent?.selected == this;
-
             public Tab SetText(string text)
             {
                 Text = text;
@@ -526,8 +488,6 @@ namespace Android.Support.Design.Widget
         public event EventHandler<TabSelectedEventArgs> TabSelected;
 
         public int TabCount => tabs.Count;
-
-        public int SelectedTabPosition => selected?.Position ?? -1;
 
         public Tab NewTab() => new Tab();
 

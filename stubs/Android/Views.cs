@@ -152,10 +152,6 @@ namespace Android.Views
 
         public override IEnumerable<View> Children => children;
 
-        public int ChildCount => children.Count;
-
-        public View GetChildAt(int index) => children[index];
-
         public void AddView(View child)
         {
             child.Parent?.RemoveView(child);
@@ -267,8 +263,6 @@ namespace Android.Views
     public interface IMenu
     {
         IMenuItem FindItem(int id);
-        int Size();
-        IMenuItem GetItem(int index);
     }
 
     public interface IMenuItem
@@ -278,11 +272,9 @@ namespace Android.Views
         Drawable Icon { get; }
         View ActionView { get; }
         bool IsChecked { get; }
-        bool IsVisible { get; }
         IMenuItem SetActionView(int resId);
         IMenuItem SetChecked(bool @checked);
         IMenuItem SetIcon(Drawable icon);
-        IMenuItem SetVisible(bool visible);
     }
 
     /// <summary>A menu read from a menu resource: the options menu, a popup menu.</summary>
@@ -291,10 +283,6 @@ namespace Android.Views
         internal readonly List<MenuItem> items = new List<MenuItem>();
 
         public IMenuItem FindItem(int id) => items.FirstOrDefault(item => item.ItemId == id);
-
-        public int Size() => items.Count;
-
-        public IMenuItem GetItem(int index) => items[index];
 
         public IEnumerable<IMenuItem> Items => items;
 
@@ -305,7 +293,6 @@ namespace Android.Views
     public class MenuItem : Java.Lang.Object, IMenuItem
     {
         internal readonly Context context;
-        internal bool checkable;
         internal Action click;
 
         internal MenuItem(Context context) { this.context = context; }
@@ -315,7 +302,6 @@ namespace Android.Views
         public Drawable Icon { get; private set; }
         public View ActionView { get; private set; }
         public bool IsChecked { get; private set; }
-        public bool IsVisible { get; private set; } = true;
 
         public IMenuItem SetActionView(int resId)
         {
@@ -332,12 +318,6 @@ namespace Android.Views
         public IMenuItem SetIcon(Drawable icon)
         {
             Icon = icon;
-            return this;
-        }
-
-        public IMenuItem SetVisible(bool visible)
-        {
-            IsVisible = visible;
             return this;
         }
 
@@ -376,8 +356,6 @@ namespace Android.Views
                 if (actionLayout != null)
                     item.SetActionView(Host.Table.IdOfReference(actionLayout));
                 item.SetChecked((bool?)element.Attribute(android + "checked") ?? false);
-                item.SetVisible((bool?)element.Attribute(android + "visible") ?? true);
-                item.checkable = (string)element.Parent.Attribute(android + "checkableBehavior") != null || ((bool?)element.Attribute(android + "checkable") ?? false);
                 target.items.Add(item);
             }
         }

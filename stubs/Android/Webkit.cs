@@ -11,8 +11,6 @@ namespace Android.Webkit
     {
         public bool SupportsMultipleWindows { get; private set; }
 
-        public bool JavaScriptEnabled { get; set; }
-
         public void SetSupportMultipleWindows(bool support) => SupportsMultipleWindows = support;
     }
 

@@ -21,11 +21,7 @@ namespace Android.Widget
         public string Text
         {
             get => text;
-            set
-            {
-                text = value ?? "";
-                TextChanged?.Invoke(this, EventArgs.Empty);
-            }
+            set => text = value ?? "";
         }
 
         public string Hint { get; set; }
@@ -35,8 +31,6 @@ namespace Android.Widget
         public InputTypes InputType { get; set; }
 
         public Color? TextColor { get; private set; }
-
-        public event EventHandler TextChanged;
 
         public void SetTextColor(Color color) => TextColor = color;
 
@@ -110,11 +104,6 @@ namespace Android.Widget
         }
     }
 
-    public class RelativeLayout : ViewGroup
-    {
-        public RelativeLayout(Context context) : base(context) { }
-    }
-
     public class ScrollView : FrameLayout
     {
         public ScrollView(Context context) : base(context) { }
@@ -183,18 +172,9 @@ namespace Android.Widget
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
-            {
-                Parent = parent;
-                View = view;
-                Position = position;
-                Id = id;
-            }
+            public ItemClickEventArgs(int position) { Position = position; }
 
-            public AdapterView Parent { get; }
-            public View View { get; }
             public int Position { get; }
-            public long Id { get; }
         }
 
         public class ItemSelectedEventArgs : EventArgs
@@ -221,7 +201,7 @@ namespace Android.Widget
                 throw new ArgumentOutOfRangeException(nameof(position));
             if (ItemClick == null || !Enabled)
                 return false;
-            ItemClick(this, new ItemClickEventArgs(this, null, position, Adapter.GetItemId(position)));
+            ItemClick(this, new ItemClickEventArgs(position));
             return true;
         }
     }
@@ -232,7 +212,8 @@ namespace Android.Widget
 
         public class ScrollStateChangedEventArgs : EventArgs { }
 
-        public event EventHandler<ScrollStateChangedEventArgs> ScrollStateChanged;
+        /// <summary>Nothing scrolls on the stand-in.</summary>
+        public event EventHandler<ScrollStateChangedEventArgs> ScrollStateChanged { add { } remove { } }
     }
 
     public class ListView : AbsListView
@@ -276,10 +257,6 @@ namespace Android.Widget
 
         /// <summary>Latest day accepted, in milliseconds since the epoch (local time).</summary>
         public long MaxDate { get; set; } = long.MaxValue;
-
-        public int Year => date.Year;
-        public int Month => date.Month - 1;
-        public int DayOfMonth => date.Day;
 
         public void UpdateDate(int year, int month, int dayOfMonth) => date = new DateTime(year, month + 1, dayOfMonth);
 

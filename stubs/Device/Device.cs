@@ -44,7 +44,8 @@ namespace ProjectHours.Device
             Console.SetOut(Console.Error);
             var device = new Device(Assembly.LoadFrom(Path.GetFullPath(args[0])));
             output.WriteLine("started " + Host.PackageName);
-            output.WriteLine(device.Execute("wait 0"));
+            Host.Settle();
+            output.WriteLine(device.Changes());
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -53,7 +54,9 @@ namespace ProjectHours.Device
                     continue;
                 if (line == "quit")
                     break;
-                output.WriteLine("> " + line);
+                // Commands from a file or a pipe are echoed; at a terminal the user sees them typed.
+                if (Console.IsInputRedirected)
+                    output.WriteLine("> " + line);
                 output.WriteLine(device.Execute(line));
             }
             Host.Stop();
@@ -234,7 +237,7 @@ namespace ProjectHours.Device
                 IMenuItem item = activity.OptionsMenu?.FindItem(id);
                 if (item == null && id == Android.Resource.Id.Home && (activity as AppCompatActivity)?.SupportActionBar?.DisplayHomeAsUp == true)
                     item = Android.Views.Menu.HomeItem(activity);
-                if (item == null || !item.IsVisible)
+                if (item == null)
                     throw new DeviceException("no menu item " + name);
                 Host.SelectMenuItem(activity, item);
             });
@@ -350,7 +353,7 @@ namespace ProjectHours.Device
                 text.AppendLine();
                 if (activity.ContentView != null)
                     Print(activity.ContentView, 1, text);
-                var items = activity.OptionsMenu?.Items.Where(item => item.IsVisible).ToList();
+                var items = activity.OptionsMenu?.Items.ToList();
                 if (items != null && items.Count > 0)
                 {
                     text.AppendLine("menu:");
@@ -426,7 +429,7 @@ namespace ProjectHours.Device
         }
 
         /// <summary>What appeared since the last command: another screen, dialogs, toasts, notifications, intents for other apps, crashes.</summary>
-        string Changes()
+        public string Changes()
         {
             var lines = new List<string>();
             Activity activity = Host.CurrentActivity;
