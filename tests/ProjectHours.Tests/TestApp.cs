@@ -37,6 +37,7 @@ namespace ProjectHours.Tests
                 System.Threading.Thread.Sleep(20);
             restingPoolThreads = Math.Min(restingPoolThreads, busy);
             Host.Start(typeof(Database).Assembly);
+            Directory.CreateDirectory(Host.DataDirectory);
             SqliteConnection.ClearAllPools();
             File.Delete(Global.DatabaseFilePath);
             foreach (string folder in new[] { Global.ImagesFolderPath, Path.Combine(Host.DataDirectory, "external") })
