@@ -33,7 +33,6 @@ namespace ProjectHours.Droid
         protected TimeSpan? endTime;
         protected readonly List<WorkerHour> workers = new List<WorkerHour>();
         protected readonly List<ToolHour> tools = new List<ToolHour>();
-        protected readonly Dictionary<ToolHour, string> kindOfWorks = new Dictionary<ToolHour, string>();
         protected readonly List<Attachment> photos = new List<Attachment>();
 
         // While an existing registration is shown, choosing its site and phase loads no planning.
@@ -100,14 +99,14 @@ namespace ProjectHours.Droid
             FindViewById<LinearLayout>(Resource.Id.viewNotes).Visibility = opt.NotesEnabled ? ViewStates.Visible : ViewStates.Gone;
 
             lstWorkers = FindViewById<ListView>(Resource.Id.lstWorkers);
-            lstWorkers.ItemClick += (sender, e) => EditHours(workers[e.Position].WorkedHours, null, (hours, kind) => workers[e.Position].WorkedHours = hours, () => workers.RemoveAt(e.Position));
+            lstWorkers.ItemClick += (sender, e) => EditHours(workers[e.Position].WorkedHours, hours => workers[e.Position].WorkedHours = hours, () => workers.RemoveAt(e.Position));
             FindViewById<Button>(Resource.Id.btnAddWorker).Click += (sender, e) => AddWorker();
 
             lstTools = FindViewById<ListView>(Resource.Id.lstTools);
             lstTools.ItemClick += (sender, e) =>
             {
                 ToolHour tool = tools[e.Position];
-                EditHours(tool.WorkedHours, tool, (hours, kind) => { tool.WorkedHours = hours; kindOfWorks[tool] = kind; }, () => tools.Remove(tool));
+                EditHours(tool.WorkedHours, hours => tool.WorkedHours = hours, () => tools.Remove(tool));
             };
             FindViewById<Button>(Resource.Id.btnAddTool).Click += (sender, e) => AddTool();
             FindViewById<LinearLayout>(Resource.Id.viewTools).Visibility = opt.ToolRegistrationsEnabled ? ViewStates.Visible : ViewStates.Gone;
@@ -180,7 +179,6 @@ namespace ProjectHours.Droid
                 workers.Add(Named(planned));
             }
             tools.Clear();
-            kindOfWorks.Clear();
             if (opt.ToolRegistrationsEnabled)
             {
                 foreach (ToolHour planned in Database.GetToolsByPlanning(registrationDate, SelectedPhase.WorkingPhaseCode) ?? new List<ToolHour>())
@@ -209,33 +207,20 @@ namespace ProjectHours.Droid
         protected void ShowLists()
         {
             lstWorkers.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, workers.Select(worker => worker.Surname + " " + worker.Name + " - " + Hours(worker.WorkedHours)).ToList());
-            lstTools.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, tools.Select(tool => tool.ToolCode + " " + tool.ToolDescription + (kindOfWorks.TryGetValue(tool, out string kind) && !string.IsNullOrEmpty(kind) ? " (" + kind + ")" : "") + " - " + Hours(tool.WorkedHours)).ToList());
+            lstTools.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, tools.Select(tool => tool.ToolCode + " " + tool.ToolDescription + " - " + Hours(tool.WorkedHours)).ToList());
             lstPhotos.Adapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SimpleListItem1, photos.Select(photo => photo.FileName).ToList());
         }
 
         string Hours(decimal hours) => string.Format(culture, "{0:0.##} h", hours);
 
         /// <summary>
-        /// Asks for the hours of a worker or a tool (and a tool's kind of work): OK sets them, the
-        /// other button takes the row out.
+        /// Asks for the hours of a worker or a tool: OK sets them, the other button takes the row out.
         /// </summary>
-        void EditHours(decimal hours, ToolHour tool, Action<decimal, string> set, Action remove)
+        void EditHours(decimal hours, Action<decimal> set, Action remove)
         {
             View form = LayoutInflater.Inflate(Resource.Layout.dialog_hours, null);
             var txtHours = form.FindViewById<EditText>(Resource.Id.txtHours);
             txtHours.Text = hours.ToString("0.##", culture);
-            var spnKind = form.FindViewById<Spinner>(Resource.Id.spnKindOfWork);
-            List<KindOfWork> kinds = new List<KindOfWork>();
-            if (tool != null && opt.KindOfWork > 0)
-            {
-                kinds = Database.GetKindOfWorks(allTools.FirstOrDefault(t => t.ToolCode == tool.ToolCode)?.ToolCategory, null);
-                spnKind.Adapter = Choices(Resource.String.new_ChooseKindOfWork, kinds.Select(kind => kind.KindOfWorkCode + " - " + kind.KindOfWorkDescription));
-                Select(spnKind, kinds, kind => kindOfWorks.TryGetValue(tool, out string code) && kind.KindOfWorkCode == code);
-            }
-            else
-            {
-                spnKind.Visibility = ViewStates.Gone;
-            }
 
             new AlertDialog.Builder(this)
                 .SetTitle(Resources.GetText(Resource.String.new_Hours))
@@ -247,7 +232,7 @@ namespace ProjectHours.Droid
                         Alert.PresentOKAlert(Resources.GetText(Resource.String.AlertTitle), Resources.GetText(Resource.String.new_err_Hours), this);
                         return;
                     }
-                    set(value, spnKind.SelectedItemPosition > 0 ? kinds[spnKind.SelectedItemPosition - 1].KindOfWorkCode : "");
+                    set(value);
                     ShowLists();
                 })
                 .SetNegativeButton(Resources.GetText(Resource.String.new_Remove), (sender, e) =>
@@ -378,7 +363,6 @@ namespace ProjectHours.Droid
                 row.ConstructionSite.ConstructionSiteCode = SelectedSite.ConstructionSiteCode;
                 row.WorkingPhase.WorkingPhaseCode = SelectedPhase?.WorkingPhaseCode;
                 row.Tool.ToolCode = tool.ToolCode;
-                row.KindOfWork.KindOfWorkCode = kindOfWorks.TryGetValue(tool, out string kind) ? kind : "";
                 toolRows.Add(row);
             }
 

@@ -48,6 +48,18 @@ namespace ProjectHours.Droid
                 AddTab();
         }
 
+        /// <summary>
+        /// Back closes the messages search while it is open; otherwise it leaves as usual.
+        /// </summary>
+        public override void OnBackPressed()
+        {
+            var searchView = ((MessagesActivity)messagesTab.Tag).searchView;
+            if (searchView != null && searchView.IsSearchOpen)
+                searchView.CloseSearch();
+            else
+                base.OnBackPressed();
+        }
+
         TabLayout.Tab NewTab(int title, Fragment fragment)
         {
             TabLayout.Tab tab = tabs.NewTab().SetText(Resources.GetText(title));

@@ -13,20 +13,6 @@ namespace ProjectHours.Shared
         /// </summary>
         public static Result NeedUpgradeDatabase()
         {
-            // A file that is not a database throws as soon as it is opened: that upgrade fails too.
-            try
-            {
-                return UpgradeSchema();
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("*** ERROR DATABASE_UPGRADE NeedUpgradeDatabase(): " + ex.Message);
-                return new Result { Code = "-1", Msg = ex.Message };
-            }
-        }
-
-        static Result UpgradeSchema()
-        {
             Result oReturn = new Result { Code = "1", Msg = "" };
 
             // The starting value is always overwritten by the stored version on the next line.

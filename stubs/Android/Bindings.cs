@@ -199,6 +199,16 @@ namespace Com.Materialsearchview
             searchListener?.OnSearchViewShown();
         }
 
+        public bool IsSearchOpen => Visibility == ViewStates.Visible;
+
+        /// <summary>Closing empties the query, so the listener shows the whole list again.</summary>
+        public void CloseSearch()
+        {
+            SetQuery("", false);
+            Visibility = ViewStates.Gone;
+            searchListener?.OnSearchViewClosed();
+        }
+
         public void SetQuery(string query, bool submit)
         {
             Query = query ?? "";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ProjectHours.Tests
 {
-    /// <summary>The messages tab and a message's page against the office.</summary>
+    /// <summary>The messages tab, a message's page and the push messages, against the office.</summary>
     public class MessagesTests
     {
         static Device.Device SignInWithMessages(string workerNumber)
@@ -39,6 +39,41 @@ namespace ProjectHours.Tests
                 Assert.True(Database.GetMessage(102).FlagRead);
                 Assert.True(office.State.IsRead("1001", 102));
                 Assert.Contains("1: Messaggi (2) *", Device.Device.Screen());
+            }
+        }
+
+        [Fact]
+        public void BackClosesAnOpenSearchBeforeItLeavesTheApp()
+        {
+            using (TestApp.StartOffice())
+            {
+                Device.Device device = SignInWithMessages("1001");
+                device.Execute("tab 1");
+                device.Execute("menu action_search");
+                device.Execute("type messages_search_view uffici");
+                Assert.Single(Database.GetMessages("uffici"));
+
+                device.Execute("back");
+
+                Assert.IsType<TabBarActivity>(Host.CurrentActivity);
+                Assert.DoesNotContain("(search open)", Device.Device.Screen());
+                Assert.Contains("[2]", Device.Device.Screen());
+                device.Execute("back");
+                Assert.Null(Host.CurrentActivity);
+            }
+        }
+
+        [Fact]
+        public void APushIsNotifiedAndARefreshedTokenIsRegisteredWithTheOffice()
+        {
+            using (var office = TestApp.StartOffice())
+            {
+                Device.Device device = TestApp.SignInOnDevice("1001");
+
+                Assert.Contains("[com.projecthours.droid.notify] Ciao: Riunione alle 8 -> TabBarActivity", device.Execute("push Ciao|Riunione alle 8"));
+                device.Execute("token");
+
+                Assert.Equal(Host.MessagingToken, office.State.DeviceTokens["1001"]);
             }
         }
 

@@ -1,4 +1,3 @@
-using System.IO;
 using Android.StandIn;
 using ProjectHours.Droid;
 using ProjectHours.Shared;
@@ -20,19 +19,6 @@ namespace ProjectHours.Tests
             Assert.IsType<LoginActivity>(Host.CurrentActivity);
             Assert.Single(Host.Activities);
             Assert.Equal(4, Database.GetDbVersion());
-        }
-
-        [Fact]
-        public void AFileThatIsNotADatabaseStopsTheStartWithTheUpgradeError()
-        {
-            TestApp.Reset();
-            File.WriteAllText(Global.DatabaseFilePath, "not a database at all, just text");
-
-            var device = new Device.Device(typeof(Database).Assembly);
-            device.Execute("wait 0");
-
-            Assert.IsType<LaunchScreenActivity>(Host.CurrentActivity);
-            Assert.Contains("alert \"Errore\": Impossibile aggiornare il database locale.", Device.Device.Screen());
         }
     }
 }
