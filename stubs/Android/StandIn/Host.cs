@@ -534,7 +534,10 @@ namespace Android.StandIn
             long quietSince = -1;
             while (watch.ElapsedMilliseconds < timeoutMillis)
             {
-                bool quiet = Looper.WaitIdle(0) && BusyPoolThreads() <= idlePoolThreadsBusy;
+                // Work left over from before the start may have been counted as idle: it is not, once it ends.
+                int busy = BusyPoolThreads();
+                idlePoolThreadsBusy = Math.Min(idlePoolThreadsBusy, busy);
+                bool quiet = Looper.WaitIdle(0) && busy <= idlePoolThreadsBusy;
                 if (!quiet)
                     quietSince = -1;
                 else if (quietSince < 0)
