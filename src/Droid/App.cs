@@ -18,7 +18,7 @@ namespace ProjectHours.Droid
         public event EventHandler<ServiceConnectedEventArgs> SynchronizeServiceConnected = delegate { };
 
         /// <summary>
-        /// Throws until the connection has received a binder, so read it only after
+        /// Null until the connection has received a binder, that is until
         /// SynchronizeServiceConnected has fired.
         /// </summary>
         public SynchronizeService SynchronizeService
@@ -27,7 +27,7 @@ namespace ProjectHours.Droid
             {
                 if (synchronizeServiceConnection.Binder == null)
                 {
-                    throw new Exception("*** APP: Service not bound yet");
+                    return null;
                 }
 
                 return synchronizeServiceConnection.Binder.Service;
@@ -98,7 +98,7 @@ namespace ProjectHours.Droid
                 {
                     Console.WriteLine($"*** APP: Unbinding from {nameof(SynchronizeService)}");
                     // The binder is still read after unbinding; if it was never set, the
-                    // SynchronizeService getter throws here.
+                    // SynchronizeService getter gives null.
                     Context.UnbindService(synchronizeServiceConnection);
                     isBound = false;
 
@@ -106,6 +106,11 @@ namespace ProjectHours.Droid
                     {
                         Console.WriteLine($"*** APP: Stopping the {nameof(SynchronizeService)}");
                         Current.SynchronizeService.StopSelf();
+                    }
+                    else
+                    {
+                        // Not connected yet: the started service is stopped through its intent.
+                        Context.StopService(new Intent(Context, typeof(SynchronizeService)));
                     }
                 }
             }

@@ -77,7 +77,7 @@ namespace ProjectHours.Droid
 
             msg = Database.GetMessage(MessageID);
             // Unknown ID: show an error, hide the content and return before msg is used;
-            // LoadScreen still runs from OnStart and reads msg.
+            // LoadScreen still runs from OnStart and returns at once.
             if(msg == null)
             {
                 ShowError(Resources.GetText(Resource.String.err_MessageNotFound));
@@ -156,9 +156,9 @@ namespace ProjectHours.Droid
 
         private void LoadScreen()
         {
-            // Already read messages and offline devices skip the server call entirely; nothing is
-            // queued for later.
-            if (msg.FlagRead) return;
+            // Unknown, already read messages and offline devices skip the server call entirely;
+            // nothing is queued for later.
+            if (msg == null || msg.FlagRead) return;
 
             if (Global.NetworkAvailable(this) == false) return;
             
@@ -325,8 +325,13 @@ namespace ProjectHours.Droid
                 WebView.HitTestResult result = view.GetHitTestResult();
                 string data = result.Extra;
                 Context context = view.Context;
-                Intent browserIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(data));
-                context.StartActivity(browserIntent);
+                // As in MyWebViewClient, a touch that is not on a link or a link that no app
+                // opens is ignored.
+                try
+                {
+                    Intent browserIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(data));
+                    context.StartActivity(browserIntent);
+                } catch { }
                 return false;
             }
         }

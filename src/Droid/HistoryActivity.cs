@@ -82,9 +82,8 @@ namespace ProjectHours.Droid
                 // handler.
                 DatePickerDialog pickerFrom = new DatePickerDialog(Activity, Resource.Style.WorkerImagesTheme, DateFromHandler, selectedFromDate.Year, selectedFromDate.Month - 1, selectedFromDate.Day);
                 // The picker expects milliseconds since the Unix epoch, so no date after now can
-                // be picked. Local time is subtracted from a UTC epoch, which shifts the limit by
-                // the device's UTC offset.
-                pickerFrom.DatePicker.MaxDate = (Int64)(DateTime.Now.ToLocalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                // be picked.
+                pickerFrom.DatePicker.MaxDate = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
                 pickerFrom.DatePicker.UpdateDate(selectedFromDate.Year, selectedFromDate.Month - 1, selectedFromDate.Day);
                 pickerFrom.SetTitle("");
                 pickerFrom.Show();
@@ -96,7 +95,7 @@ namespace ProjectHours.Droid
             lblToDate.Typeface = Typeface.CreateFromAsset(Activity.Assets, "fonts/Roboto-Medium.ttf");
             lblToDate.Click += (sender, e) => {
                 DatePickerDialog pickerTo = new DatePickerDialog(Activity, Resource.Style.WorkerImagesTheme, DateToHandler, selectedToDate.Year, selectedToDate.Month - 1, selectedToDate.Day);
-                pickerTo.DatePicker.MaxDate = (Int64)(DateTime.Now.ToLocalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+                pickerTo.DatePicker.MaxDate = (Int64)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
                 pickerTo.DatePicker.UpdateDate(selectedToDate.Year, selectedToDate.Month - 1, selectedToDate.Day);
                 pickerTo.SetTitle("");
                 pickerTo.Show();
@@ -204,9 +203,10 @@ namespace ProjectHours.Droid
                 return;
             }
 
-            // Without a network the saved entries are not reloaded either; the flag and the
-            // refresh indicator are reset so the user can try again.
+            // Without a network the saved entries are not reloaded either; the flag, the spinner
+            // and the refresh indicator are reset so the user can try again.
             if (!Global.NetworkAvailable(Activity)) {
+                spinner.Visibility = ViewStates.Gone;
                 refresher.Refreshing = false;
                 loadData = false;
                 return;
@@ -266,6 +266,12 @@ namespace ProjectHours.Droid
 
                 try {
                     rrah = _client.ExecuteAsync(request, response => {
+                        // Once the user has left, the fragment is detached and there is no screen
+                        // to show the reply on.
+                        if (Activity == null) {
+                            return;
+                        }
+
                         if ((int)response.StatusCode == 200) {
                             HistoryRegistrations getHistoryRegistrationsResponse = JsonConvert.DeserializeObject<HistoryRegistrations>(response.Content);
                             // The status is compared in upper case, so its casing in the reply
@@ -278,8 +284,9 @@ namespace ProjectHours.Droid
                                     // Only refresh the list if the dates sent match the current
                                     // selection; a response for an older range is saved but not
                                     // shown, because the user may have picked new dates while the
-                                    // request was running. Parameters[0] and [1] are the two URL
-                                    // segments, in the order they were added.
+                                    // request was running. Either way the load ends here.
+                                    // Parameters[0] and [1] are the two URL segments, in the order
+                                    // they were added.
                                     if (response.Request.Parameters[0].Value.ToString() == selectedFromDate.ToString("yyyyMMdd") && response.Request.Parameters[1].Value.ToString() == selectedToDate.ToString("yyyyMMdd")) {
                                         Activity.RunOnUiThread(() => {
                                             tableItems.Clear();
@@ -295,6 +302,12 @@ namespace ProjectHours.Droid
                                                 viewNoResult.Visibility = ViewStates.Gone;
                                             }
 
+                                            spinner.Visibility = ViewStates.Gone;
+                                            refresher.Refreshing = false;
+                                            loadData = false;
+                                        });
+                                    } else {
+                                        Activity.RunOnUiThread(() => {
                                             spinner.Visibility = ViewStates.Gone;
                                             refresher.Refreshing = false;
                                             loadData = false;

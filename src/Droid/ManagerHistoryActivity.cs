@@ -79,9 +79,9 @@ namespace ProjectHours.Droid
 				// Android months run 0 to 11, so one is subtracted here and added back in the
 				// handlers; for example March is passed as 2 and read back as 2 + 1 = 3.
 				DatePickerDialog dateDlg = new DatePickerDialog(Activity, Resource.Style.DatePickerDialog, DateFromHandler, selectedFromDate.Year, selectedFromDate.Month - 1, selectedFromDate.Day);
-				// MaxDate is in milliseconds since 1970-01-01 local time, which keeps future days
-				// out of the picker. Both ends of the range are capped at today.
-				dateDlg.DatePicker.MaxDate = (long)(DateTime.Now.ToLocalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local)).TotalMilliseconds;
+				// MaxDate is in milliseconds since 1970-01-01 UTC, which keeps future days out of
+				// the picker. Both ends of the range are capped at today.
+				dateDlg.DatePicker.MaxDate = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 				dateDlg.DatePicker.UpdateDate(selectedFromDate.Year, selectedFromDate.Month - 1, selectedFromDate.Day);
 				dateDlg.SetTitle("");
 				dateDlg.Show();
@@ -93,7 +93,7 @@ namespace ProjectHours.Droid
 			lblToDate.Click += delegate
 			{
 				DatePickerDialog dateDlg = new DatePickerDialog(Activity, Resource.Style.DatePickerDialog, DateToHandler, selectedToDate.Year, selectedToDate.Month - 1, selectedToDate.Day);
-				dateDlg.DatePicker.MaxDate = (long)(DateTime.Now.ToLocalTime() - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local)).TotalMilliseconds;
+				dateDlg.DatePicker.MaxDate = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 				dateDlg.DatePicker.UpdateDate(selectedToDate.Year, selectedToDate.Month - 1, selectedToDate.Day);
 				dateDlg.SetTitle("");
 				dateDlg.Show();
@@ -290,6 +290,7 @@ namespace ProjectHours.Droid
 
 			if (!Global.NetworkAvailable(Activity))
 			{
+				spinner.Visibility = ViewStates.Gone;
 				refresher.Refreshing = false;
 				loadData = false;
 				return;
@@ -372,6 +373,11 @@ namespace ProjectHours.Droid
 				{
 					rrah = _client.ExecuteAsync(request, response =>
                     {
+	                    // Once the user has left, the fragment is detached and there is no screen
+	                    // to show the reply on.
+	                    if (Activity == null)
+		                    return;
+
 	                    if (response.StatusCode == HttpStatusCode.OK)
 	                    {
 		                    HistoryManagerRegistrations deserializedResponse = JsonConvert.DeserializeObject<HistoryManagerRegistrations>(response.Content);
@@ -392,7 +398,8 @@ namespace ProjectHours.Droid
 				                    // the fresh list is only shown when the request's first two
 				                    // parameters still match the selected dates, so a late
 				                    // response never overwrites a newer range on screen. The
-				                    // response is saved to the database either way.
+				                    // response is saved to the database and the load ends either
+				                    // way.
 				                    if ((response.Request.Parameters[0].Value.ToString() == selectedFromDate.ToString("yyyyMMdd")) &&
 						                    (response.Request.Parameters[1].Value.ToString() == selectedToDate.ToString("yyyyMMdd")))
 				                    {
@@ -420,6 +427,15 @@ namespace ProjectHours.Droid
 							                    viewNoResult.Visibility = ViewStates.Gone;
 						                    }
 
+						                    spinner.Visibility = ViewStates.Gone;
+						                    refresher.Refreshing = false;
+						                    loadData = false;
+					                    });
+				                    }
+				                    else
+				                    {
+					                    Activity.RunOnUiThread(() =>
+					                    {
 						                    spinner.Visibility = ViewStates.Gone;
 						                    refresher.Refreshing = false;
 						                    loadData = false;
@@ -704,9 +720,9 @@ namespace ProjectHours.Droid
 					view2.FindViewById<TextView>(Resource.Id.lblMin).Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 					// Worked hours are split at the decimal point into whole hours and a
 					// fractional part. The comma is first turned into a point so either culture's
-					// separator works, for example "7,50" gives "7" and "50". The value must
-					// contain a separator, or IndexOf returns -1 and Substring fails.
-					string workedHours = registration.WorkedHours.ToString().Replace(",", ".");
+					// separator works, for example "7,50" gives "7" and "50". Adding 0.0m gives a
+					// whole number one decimal place, so 8 becomes "8.0" and has a separator too.
+					string workedHours = (registration.WorkedHours + 0.0m).ToString().Replace(",", ".");
 					view2.FindViewById<TextView>(Resource.Id.lblHour).Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
 
 					// Italian culture shows the fraction after a comma, any other after a point.
@@ -748,7 +764,7 @@ namespace ProjectHours.Droid
 						view3.FindViewById<TextView>(Resource.Id.lblDescription).Text = string.Format("• {0}", registration.ToolDescription);
 						view3.FindViewById<TextView>(Resource.Id.lblHour).Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 						view3.FindViewById<TextView>(Resource.Id.lblMin).Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
-						string workedHours = registration.WorkedHours.ToString().Replace(",", ".");
+						string workedHours = (registration.WorkedHours + 0.0m).ToString().Replace(",", ".");
 						view3.FindViewById<TextView>(Resource.Id.lblHour).Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
 
 						if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
@@ -952,7 +968,7 @@ namespace ProjectHours.Droid
 					holder.Hours.Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 					holder.Minutes.Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 
-					string workedHours = items[position].WorkerRegistration.WorkedHours.ToString().Replace(",", ".");
+					string workedHours = (items[position].WorkerRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
 					holder.Hours.Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
 
 					if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
@@ -990,7 +1006,7 @@ namespace ProjectHours.Droid
 					holder.Hours.Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 					holder.Minutes.Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 
-					string workedHours = items[position].ToolRegistration.WorkedHours.ToString().Replace(",", ".");
+					string workedHours = (items[position].ToolRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
 					holder.Hours.Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
 
 					if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")

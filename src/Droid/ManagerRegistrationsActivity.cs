@@ -231,7 +231,7 @@ namespace ProjectHours.Droid
         {
             switch (item.ItemId)
             {
-                case Resource.Id.menu_new:
+                case Resource.Id.menu_add:
                 {
                     Intent intent = new Intent(this.Activity, typeof(NewManagerRegistrationActivity));
                     this.StartActivityForResult(intent, 1);
@@ -1146,9 +1146,9 @@ namespace ProjectHours.Droid
                     newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                     // The decimal is formatted with the current culture and then made to use a
                     // dot, so it can be split. For example, 7,50 becomes "7.50": the hours show
-                    // "7" and the minutes show ".50", or ",50" for IT. This needs a separator in
-                    // the text.
-                    string test = wh.WorkedHours.ToString().Replace(",", ".");
+                    // "7" and the minutes show ".50", or ",50" for IT. Adding 0.0m gives a whole
+                    // number one decimal place, so 8 becomes "8.0" and has a separator too.
+                    string test = (wh.WorkedHours + 0.0m).ToString().Replace(",", ".");
                     newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {
@@ -1194,7 +1194,7 @@ namespace ProjectHours.Droid
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowResource).Text = string.Format("• {0}", th.ToolDescription);
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                        string test = th.WorkedHours.ToString().Replace(",", ".");
+                        string test = (th.WorkedHours + 0.0m).ToString().Replace(",", ".");
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                         if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                         {
@@ -1402,7 +1402,7 @@ namespace ProjectHours.Droid
 
                     holder.Hours.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                     holder.Minutes.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                    string test = this.items[position].WorkerRegistration.WorkedHours.ToString().Replace(",", ".");
+                    string test = (this.items[position].WorkerRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
                     holder.Hours.Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {
@@ -1446,7 +1446,7 @@ namespace ProjectHours.Droid
 
                     holder.Hours.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                     holder.Minutes.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                    string test = this.items[position].ToolRegistration.WorkedHours.ToString().Replace(",", ".");
+                    string test = (this.items[position].ToolRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
                     holder.Hours.Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {

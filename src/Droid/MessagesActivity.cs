@@ -274,6 +274,13 @@ namespace ProjectHours.Droid
 				{
 					rrah = _client.ExecuteAsync(request, response =>
 					{
+						// Once the user has left, the fragment is detached and there is no screen
+						// to show the reply on.
+						if (Activity == null)
+						{
+							return;
+						}
+
 						if (response.StatusCode == HttpStatusCode.OK)
 						{
 							SyncMessagesDown list = JsonConvert.DeserializeObject<SyncMessagesDown>(response.Content);
@@ -323,10 +330,11 @@ namespace ProjectHours.Droid
 									(Activity as TabBarActivity).UpdateTabBadge();
 								});
 								break;
-								// A KO status only logs the message. It does not stop the spinner
-								// or clear loadData, so the refresh indicator keeps turning.
+								// A KO status logs and shows the message; ShowError stops the
+								// refresh indicator and clears loadData.
 								case "KO":
 								System.Console.WriteLine("*** ERROR MESSAGES API GET MESSAGES: " + list.Auth.Message);
+								ShowError(list.Auth.Message);
 								break;
 
 								// Both rejections lead to the same logout flow. The dialog cannot

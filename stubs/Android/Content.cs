@@ -43,6 +43,8 @@ namespace Android.Content
 
         public ComponentName StartService(Intent service) => Host.StartService(service);
 
+        public bool StopService(Intent service) => Host.StopService(service);
+
         public bool BindService(Intent service, IServiceConnection conn, Bind flags) => Host.BindService(service, conn);
 
         public void UnbindService(IServiceConnection conn) => Host.UnbindService(conn);

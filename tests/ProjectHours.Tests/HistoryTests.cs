@@ -56,6 +56,12 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void AReplyForDatesChangedDuringTheSearchStillEndsTheLoad()
+        {
+            Assert.DoesNotContain("spinner", TestApp.ScreenAfterAReplyForChangedDates(() => TestApp.SignInOnDevice("1001"), "btnSearch"));
+        }
+
+        [Fact]
         public void ARowOpensTheDetailOfItsRegistration()
         {
             using (TestApp.StartOffice())

@@ -59,6 +59,27 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void AReplyForDatesChangedDuringTheSearchStillEndsTheLoad()
+        {
+            Assert.DoesNotContain("materialProgressBar", TestApp.ScreenAfterAReplyForChangedDates(OpenHistory, "searchButton"));
+        }
+
+        [Fact]
+        public void WithTheOfficeUnreachableTheStoredGroupsAreListedInWholeHours()
+        {
+            Device.Device device;
+            using (TestApp.StartOffice())
+                device = OpenHistory();
+            TestApp.SavePendingGroup(8, 4, 3);
+            TestApp.Execute("UPDATE TbWorkerRegistrations SET StatusID = 1");
+            TestApp.Execute("UPDATE TbToolRegistrations SET StatusID = 1");
+
+            device.Execute("tap searchButton");
+
+            Assert.Contains("lblDescription \"• Neri Paolo\" | lblHour \"4\" | lblToolsHint", Device.Device.Screen());
+        }
+
+        [Fact]
         public void ARangeThatStartsAfterItEndsIsRefused()
         {
             using (TestApp.StartOffice())

@@ -16,7 +16,7 @@ namespace ProjectHours.Tests
         {
             Device.Device device = TestApp.SignInOnDevice("2001");
             device.Execute("dialog positive");
-            device.Execute("menu menu_new");
+            device.Execute("menu menu_add");
             Assert.IsType<NewManagerRegistrationActivity>(Host.CurrentActivity);
             return device;
         }

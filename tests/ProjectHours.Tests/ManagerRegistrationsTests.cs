@@ -31,6 +31,7 @@ namespace ProjectHours.Tests
 
                 Assert.Contains("TextViewSite \"012.001.002 - Strutture in c.a.\" | TextViewTotalHoursW \"12,5\" | ImageViewTypeR2 | TextViewTotalHoursT \"3\"", bySite);
                 Assert.Contains("TextViewRowResource \"• Verdi Giuseppe\" | TextViewRowHours \"8\" | TextViewRowMinutes \",5\"", bySite);
+                Assert.Contains("TextViewRowResource \"• Neri Paolo\" | TextViewRowHours \"4\" |", bySite);
                 Assert.Contains("TextViewResource \"Verdi Giuseppe\"", byResource);
                 Assert.Contains("TextViewResource \"Gru a torre\"", byResource);
             }

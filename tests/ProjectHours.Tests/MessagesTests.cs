@@ -43,6 +43,23 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void AMessageThatIsNotStoredShowsItsErrorOnItsPage()
+        {
+            using (TestApp.StartOffice())
+            {
+                Device.Device device = SignInWithMessages("1001");
+                var intent = new Android.Content.Intent(Host.CurrentActivity, typeof(DetailMessageActivity));
+                intent.PutExtra("MessageID", 999);
+
+                Host.CurrentActivity.StartActivityForResult(intent, 1);
+
+                string shown = device.Execute("wait 0");
+                Assert.Contains("Messaggio non trovato.", shown);
+                Assert.DoesNotContain("the app crashed", shown);
+            }
+        }
+
+        [Fact]
         public void BackClosesAnOpenSearchBeforeItLeavesTheApp()
         {
             using (TestApp.StartOffice())

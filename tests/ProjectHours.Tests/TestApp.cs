@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Android.StandIn;
@@ -56,17 +57,80 @@ namespace ProjectHours.Tests
             Assert.True(Global.CopyDatabase(new Android.App.Activity()));
         }
 
-        /// <summary>The office stand-in on a free local port, with the app pointed at it.</summary>
-        public static OfficeServer StartOffice()
+        static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        /// <summary>The office stand-in on a free local port, with the app pointed at it.</summary>
+        public static OfficeServer StartOffice()
+        {
+            int port = FreePort();
             var office = new OfficeServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json"));
             office.Start(port);
             Global.ClientApi = office.BaseUrl;
             return office;
+        }
+
+        /// <summary>
+        /// Stands between the app and the office, which it points the app at: while
+        /// <paramref name="open"/> is reset, the office's replies wait until it is set.
+        /// </summary>
+        static HttpListener StartHeldOffice(OfficeServer office, System.Threading.WaitHandle open)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + FreePort() + "/ProjectHours/");
+            listener.Start();
+            Global.ClientApi = listener.Prefixes.Single();
+            new System.Threading.Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    new System.Threading.Thread(() =>
+                    {
+                        var forward = (HttpWebRequest)WebRequest.Create(office.BaseUrl + context.Request.Url.AbsolutePath.Substring("/ProjectHours/".Length));
+                        forward.Method = context.Request.HttpMethod;
+                        forward.ContentType = context.Request.ContentType;
+                        using (Stream body = forward.GetRequestStream())
+                            context.Request.InputStream.CopyTo(body);
+                        using (var reply = (HttpWebResponse)forward.GetResponse())
+                        {
+                            open.WaitOne();
+                            context.Response.StatusCode = (int)reply.StatusCode;
+                            reply.GetResponseStream().CopyTo(context.Response.OutputStream);
+                            context.Response.Close();
+                        }
+                    }) { IsBackground = true }.Start();
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
+        /// <summary>
+        /// Signs in, taps the search and picks an earlier start date while the office's reply
+        /// waits; gives the screen once the reply has come.
+        /// </summary>
+        public static string ScreenAfterAReplyForChangedDates(Func<Device.Device> signIn, string searchButton)
+        {
+            using (var office = StartOffice())
+            using (var open = new System.Threading.ManualResetEvent(true))
+            using (StartHeldOffice(office, open))
+            {
+                Device.Device device = signIn();
+                open.Reset();
+                device.Execute("tap " + searchButton);
+                device.Execute("tap lblFromDate");
+                device.Execute("date " + DateTime.Today.AddMonths(-1).ToString("yyyy-MM-dd"));
+                open.Set();
+                device.Execute("wait 300");
+                return Device.Device.Screen();
+            }
         }
 
         /// <summary>A fresh install started on the device, up to the login screen.</summary>
@@ -108,13 +172,13 @@ namespace ProjectHours.Tests
             var workers = new List<WorkerRegistration>();
             foreach (var (number, hours) in new[] { ("1002", first), ("1003", second) })
             {
-                var registration = new WorkerRegistration { WorkerNumber = number, RegistrationDate = DateTime.Today, WorkedHours = hours + 0.00m, UserRegistrationID = id, StatusID = -1 };
+                var registration = new WorkerRegistration { WorkerNumber = number, RegistrationDate = DateTime.Today, WorkedHours = hours, UserRegistrationID = id, StatusID = -1 };
                 registration.ConstructionSite.ConstructionSiteCode = "012001000000";
                 registration.WorkingPhase.WorkingPhaseCode = "012001002000";
                 registration.Cost.CostCode = "ORD";
                 workers.Add(registration);
             }
-            var toolRegistration = new ToolRegistration { WorkerNumber = "2001", RegistrationDate = DateTime.Today, WorkedHours = tool + 0.00m, UserRegistrationID = id, StatusID = -1 };
+            var toolRegistration = new ToolRegistration { WorkerNumber = "2001", RegistrationDate = DateTime.Today, WorkedHours = tool, UserRegistrationID = id, StatusID = -1 };
             toolRegistration.ConstructionSite.ConstructionSiteCode = "012001000000";
             toolRegistration.WorkingPhase.WorkingPhaseCode = "012001002000";
             toolRegistration.Tool.ToolCode = "GRU01";

@@ -249,6 +249,8 @@ namespace Android.StandIn
                 Dialogs.RemoveAll(dialog => dialog.owner == activity);
             }
             activity.PerformDestroy();
+            // Its fragments are detached last: from then on their Activity is null.
+            (activity as FragmentActivity)?.SupportFragmentManager.added.ForEach(fragment => fragment.activity = null);
         }
 
         /// <summary>Android finishes an activity after the current message: the result goes back (before the caller restarts, as up to Android 8.1), then the one below comes back.</summary>
@@ -477,6 +479,15 @@ namespace Android.StandIn
         public static void UnbindService(IServiceConnection connection)
         {
             lock (gate) bindings.RemoveAll(binding => binding.Connection == connection);
+        }
+
+        public static bool StopService(Intent intent)
+        {
+            Service running;
+            lock (gate) services.TryGetValue(intent.Component, out running);
+            if (running != null)
+                StopService(running);
+            return running != null;
         }
 
         public static void StopService(Service service)
