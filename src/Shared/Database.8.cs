@@ -252,6 +252,8 @@ namespace ProjectHours.Shared
 			// UserRegistrationID is removed, then the lists are inserted again, so the rows get
 			// new RegistrationIDs.
 			r = DeleteManagerRegistration(id);
+			if (r == null || r.Code != "1")
+				return r;
 
 			// The lists must carry the same UserRegistrationID as id to stay in the same group.
 			// The caller receives the result of this save.

@@ -166,6 +166,19 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void AnUpdateWhoseDeleteFailsInsertsNothing()
+        {
+            TestApp.ResetWithDatabase();
+            TestApp.SignIn("2001", siteManager: true);
+            TestApp.SavePendingGroup(8, 4, 3);
+            int id = Database.GetLastUserRegistrationID();
+            TestApp.Execute("CREATE TRIGGER KeepTools BEFORE DELETE ON TbToolRegistrations BEGIN SELECT RAISE(ABORT, 'busy'); END");
+
+            Assert.Equal("-1", Database.UpdateManagerRegistration(id, ManagerWorkers(id, 6, 4), ManagerTools(id, 3)).Code);
+            Assert.Equal(2L, TestApp.Count("TbWorkerRegistrations"));
+        }
+
+        [Fact]
         public void HistoryReplacesOnlyTheSyncedRowsOfItsDateRange()
         {
             TestApp.ResetWithDatabase();
