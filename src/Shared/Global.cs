@@ -218,6 +218,10 @@ namespace ProjectHours.Shared
                             }
 
                         }
+                        else
+                        {
+                            bitmap.Compress(Bitmap.CompressFormat.Jpeg, 100, ostream);
+                        }
 
                         ostream.WriteTo(out2);
 

@@ -66,6 +66,19 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void APhotoScaledWithoutCompressionIsWritten()
+        {
+            string photo = Path.Combine(Path.GetTempPath(), "projecthours-full.jpg"), stored = Path.Combine(Path.GetTempPath(), "projecthours-scaled.jpg");
+            using (var image = new Bitmap(3000, 2000))
+                image.Save(photo, System.Drawing.Imaging.ImageFormat.Jpeg);
+
+            Assert.True(Global.CompressImage(new Java.IO.File(photo), stored, true, 0, true, 1280, false, null, null));
+
+            using (var image = Image.FromFile(stored))
+                Assert.Equal((1280, 853), (image.Width, image.Height));
+        }
+
+        [Fact]
         public void WithoutASiteNothingIsSaved()
         {
             using (TestApp.StartOffice())
