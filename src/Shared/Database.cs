@@ -498,10 +498,10 @@ namespace ProjectHours.Shared
                     catch (Exception x)
                     {
                         Console.WriteLine("*** ERROR DATABASE LoginUser(): Failed to execute the query '" + sql + "'. " + x.Message);
-                        // If the lookup fails, user is set to null, and the next use of
-                        // user.WorkerNumber throws outside any try block. The exception escapes
-                        // instead of coming back as a Result.
-                        user = null;
+                        result.Code = "-1";
+                        result.Msg = "Failed to execute the query '" + sql + "'. " + x.Message;
+                        myConnection.Close();
+                        return result;
                     }
                 }
 

@@ -92,6 +92,14 @@ namespace ProjectHours.Tests
         }
 
         [Fact]
+        public void ASignInWhoseLookupFailsReturnsAnError()
+        {
+            TestApp.Reset();
+
+            Assert.Equal("-1", Database.LoginUser(new Worker { WorkerNumber = "1001" }).Code);
+        }
+
+        [Fact]
         public void DestroyDataWipesTheReferenceTablesAndTheUsersRegistrations()
         {
             TestApp.ResetWithDatabase();
