@@ -30,6 +30,7 @@ namespace ProjectHours.Shared
 							Response.DailyHours = Reader["DailyHours"].ToString();
 							Response.SiteManagerMode = Helper.BoolFromDB(Reader["SiteManagerMode"].ToString());
 						}
+						Reader.Close();
 					}
 					catch (Exception ex)
 					{

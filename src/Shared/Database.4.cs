@@ -143,6 +143,7 @@ namespace ProjectHours.Shared
 										attachment.FileName = reader2["FileName"].ToString();
 										registration.Attachments.Add(attachment);
 									}
+									reader2.Close();
 								}
 								catch (Exception ex)
 								{
@@ -155,6 +156,7 @@ namespace ProjectHours.Shared
 							}
 							registrations.Add(registration);
 						}
+						reader.Close();
 					}
 					catch (Exception ex)
 					{

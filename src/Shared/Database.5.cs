@@ -85,6 +85,7 @@ namespace ProjectHours.Shared
 
                             list.Add(r);
                         }
+                        dr.Close();
                     }
                     catch (Exception ex)
                     {
@@ -166,6 +167,7 @@ namespace ProjectHours.Shared
                             r.StatusID = Helper.IntFromDB(dr["StatusID"].ToString()).Value;
                             r.StatusMessage = dr["StatusMessage"].ToString();
                         }
+                        dr.Close();
                     }
                     catch (Exception ex)
                     {

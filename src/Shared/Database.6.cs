@@ -147,6 +147,7 @@ namespace ProjectHours.Shared
                             itemWorker.Surname = reader["Surname"].ToString();
                             workers.Add(itemWorker);
                         }
+                        reader.Close();
                     }
                     catch (Exception ex) {
                         Console.WriteLine("*** ERROR DATABASE GetWorkers(): Failed to execute the query '" + query + "'. " + ex.Message);

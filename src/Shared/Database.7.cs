@@ -119,6 +119,7 @@ namespace ProjectHours.Shared {
 					                        objAttachment.FileName = reader0["FileName"].ToString();
 					                        objWorkerRegistration.Attachments.Add(objAttachment);
 					                    }
+					                    reader0.Close();
 					                } catch (Exception e) {
 										Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Attachments: Failed to execute the query '" + sql0 + "'. " + e.Message);
 					                    ((IDbConnection)conn).Close();

@@ -494,6 +494,7 @@ namespace ProjectHours.Shared
                             insert = false;
                         else
                             insert = true;
+                        queryResults.Close();
                     }
                     catch (Exception x)
                     {
