@@ -300,7 +300,7 @@ namespace ProjectHours.Shared
             }
             else
             {
-                par.Height = totalHeight + (listView.DividerHeight * (listAdapter.Count - 1));
+                par.Height = totalHeight + (listView.DividerHeight * Math.Max(listAdapter.Count - 1, 0));
             }
             listView.LayoutParameters = par;
 
