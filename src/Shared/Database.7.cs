@@ -123,9 +123,6 @@ namespace ProjectHours.Shared {
 					                } catch (Exception e) {
 										Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Attachments: Failed to execute the query '" + sql0 + "'. " + e.Message);
 					                    ((IDbConnection)conn).Close();
-					                    // A failure here returns null, while failures in the other
-					                    // queries of this method return the entries gathered so
-					                    // far, unsorted.
 					                    return null;
 					                }
 								}
@@ -137,9 +134,7 @@ namespace ProjectHours.Shared {
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Registration: Failed to execute the query '" + sql + "'. " + e.Message);
 		                    ((IDbConnection)conn).Close();
-		                    // The entries added before this one are returned, without the
-		                    // newest-first sort.
-		                    return lstManagerRegistrations;
+		                    return null;
 		                }
 
 		                //WorkerHours
@@ -171,7 +166,7 @@ namespace ProjectHours.Shared {
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Workers: Failed to execute the query '" + sql + "'. " + e.Message);
 		                    ((IDbConnection)conn).Close();
-		                    return lstManagerRegistrations;
+		                    return null;
 		                }
 
 		                //ToolHours
@@ -198,7 +193,7 @@ namespace ProjectHours.Shared {
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Tools: Failed to execute the query '" + sql + "'. " + e.Message);
 		                    ((IDbConnection)conn).Close();
-		                    return lstManagerRegistrations;
+		                    return null;
 		                }
 
 		                //Add
