@@ -941,7 +941,7 @@ namespace ProjectHours.Droid
         {
             try
             {
-                ActivityManager manager = (ActivityManager)((AppCompatActivity)this.Activity).GetSystemService(Context.ActivityService);
+                ActivityManager manager = (ActivityManager)this.Activity.GetSystemService(Context.ActivityService);
                 // Int32.MaxValue asks for every running service. A match needs this app's package
                 // plus a class name that contains the given type name.
                 List<ActivityManager.RunningServiceInfo> procInfos = manager.GetRunningServices(Int32.MaxValue).ToList();
