@@ -277,9 +277,8 @@ namespace ProjectHours.Droid
         {
             base.OnActivityResult(requestCode, resultCode, data);
 
-            // Result code 0 is a canceled result, and it leaves loadData untouched, so nothing is
-            // reloaded.
-            if (resultCode == 0)
+            // A canceled result leaves loadData untouched, so nothing is reloaded.
+            if (resultCode == (int)Android.App.Result.Canceled)
             {
                 return;
             }
