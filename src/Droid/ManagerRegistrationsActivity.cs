@@ -1047,9 +1047,9 @@ namespace ProjectHours.Droid
 
                 foreach (ManagerRegistration item in list)
                 {
-                    foreach (ToolHour wh in item.Tools)
+                    foreach (ToolHour th in item.Tools)
                     {
-                        hoursCount += wh.WorkedHours;
+                        hoursCount += th.WorkedHours;
                     }
                 }
 
@@ -1147,15 +1147,15 @@ namespace ProjectHours.Droid
                     // dot, so it can be split. For example, 7,50 becomes "7.50": the hours show
                     // "7" and the minutes show ".50", or ",50" for IT. Adding 0.0m gives a whole
                     // number one decimal place, so 8 becomes "8.0" and has a separator too.
-                    string test = (wh.WorkedHours + 0.0m).ToString().Replace(",", ".");
-                    newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
+                    string workedHours = (wh.WorkedHours + 0.0m).ToString().Replace(",", ".");
+                    newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {
-                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "," + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "," + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
                     else
                     {
-                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "." + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "." + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
 
                     // Zero fractions are set to Invisible rather than Gone, so the hours column
@@ -1193,15 +1193,15 @@ namespace ProjectHours.Droid
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowResource).Text = string.Format("• {0}", th.ToolDescription);
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                         newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                        string test = (th.WorkedHours + 0.0m).ToString().Replace(",", ".");
-                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
+                        string workedHours = (th.WorkedHours + 0.0m).ToString().Replace(",", ".");
+                        newLayout.FindViewById<TextView>(Resource.Id.TextViewRowHours).Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                         if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                         {
-                            newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "," + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                            newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "," + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                         }
                         else
                         {
-                            newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "." + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                            newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text = "." + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                         }
 
                         if (newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text == ",00" || newLayout.FindViewById<TextView>(Resource.Id.TextViewRowMinutes).Text == ".00" ||
@@ -1401,15 +1401,15 @@ namespace ProjectHours.Droid
 
                     holder.Hours.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                     holder.Minutes.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                    string test = (this.items[position].WorkerRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
-                    holder.Hours.Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
+                    string workedHours = (this.items[position].WorkerRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
+                    holder.Hours.Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {
-                        holder.Minutes.Text = "," + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        holder.Minutes.Text = "," + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
                     else
                     {
-                        holder.Minutes.Text = "." + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        holder.Minutes.Text = "." + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
 
                     if (holder.Minutes.Text == ",00" || holder.Minutes.Text == ".00" || holder.Minutes.Text == ",0" || holder.Minutes.Text == ".0")
@@ -1445,15 +1445,15 @@ namespace ProjectHours.Droid
 
                     holder.Hours.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
                     holder.Minutes.Typeface = Typeface.CreateFromAsset(this.context.Assets, "fonts/Roboto-Medium.ttf");
-                    string test = (this.items[position].ToolRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
-                    holder.Hours.Text = test.Substring(0, test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
+                    string workedHours = (this.items[position].ToolRegistration.WorkedHours + 0.0m).ToString().Replace(",", ".");
+                    holder.Hours.Text = workedHours.Substring(0, workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase));
                     if (Global.AppCulture.Substring(0, 2).ToUpper() == "IT")
                     {
-                        holder.Minutes.Text = "," + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        holder.Minutes.Text = "," + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
                     else
                     {
-                        holder.Minutes.Text = "." + test.Substring(test.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
+                        holder.Minutes.Text = "." + workedHours.Substring(workedHours.IndexOf(".", StringComparison.InvariantCultureIgnoreCase) + 1);
                     }
 
                     if (holder.Minutes.Text == ",00" || holder.Minutes.Text == ".00" || holder.Minutes.Text == ",0" || holder.Minutes.Text == ".0")
