@@ -336,7 +336,7 @@ namespace ProjectHours.Droid
                                                 intent.SetFlags(ActivityFlags.NewTask | ActivityFlags.ClearTask | ActivityFlags.ClearTop);
                                                 StartActivity(intent);
                                                 Activity.Finish();
-                                                Activity.OverridePendingTransition(2131165323, 2131165324);
+                                                Activity.OverridePendingTransition(Resource.Drawable.push_right_in, Resource.Drawable.push_right_out);
                                             });
                                             alert.Show();
                                         });
@@ -360,7 +360,7 @@ namespace ProjectHours.Droid
                         }
                     });
                 } catch (Exception ex) {
-                    ShowError(Resources.GetText(Resource.String.ErrorGeneric) + "\n" + Resources.GetString(2131689565, ex.Message));
+                    ShowError(Resources.GetText(Resource.String.ErrorGeneric) + "\n" + Resources.GetString(Resource.String.ErrorException, ex.Message));
                     Console.WriteLine("*** ERROR HISTORY API GET REGISTRATIONS TRY/CATCH: " + ex.Message);
                 }
             });
