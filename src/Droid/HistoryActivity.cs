@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
 using Android;
@@ -180,7 +181,7 @@ namespace ProjectHours.Droid
             base.OnActivityResult(requestCode, resultCode, data);
 
             // A result code of 0 is Canceled, which here means the user came back without changes.
-            if (resultCode == 0) {//back
+            if (resultCode == (int)Android.App.Result.Canceled) {//back
                 return;
             }
 
@@ -272,7 +273,7 @@ namespace ProjectHours.Droid
                             return;
                         }
 
-                        if ((int)response.StatusCode == 200) {
+                        if (response.StatusCode == HttpStatusCode.OK) {
                             HistoryRegistrations getHistoryRegistrationsResponse = JsonConvert.DeserializeObject<HistoryRegistrations>(response.Content);
                             // The status is compared in upper case, so its casing in the reply
                             // does not matter. Any status not listed leaves the spinner and the
