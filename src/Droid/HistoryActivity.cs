@@ -65,11 +65,11 @@ namespace ProjectHours.Droid
 
             opt = Database.GetOptions();
 
-            DateTime ownDate = DateTime.Now.ToLocalTime();
+            DateTime now = DateTime.Now.ToLocalTime();
             // The range defaults to the first of the current month through today, with the time of
             // day left out.
-            selectedFromDate = new DateTime(ownDate.Year, ownDate.Month, 1);
-            selectedToDate = new DateTime(ownDate.Year, ownDate.Month, ownDate.Day);
+            selectedFromDate = new DateTime(now.Year, now.Month, 1);
+            selectedToDate = new DateTime(now.Year, now.Month, now.Day);
 
             spinner = view.FindViewById<MaterialProgressBar>(Resource.Id.spinner);
 
