@@ -36,7 +36,7 @@ namespace ProjectHours.Droid
 
             // Channels exist only from Android O, so the channel id is set only there; older
             // versions ignore channels.
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 builder.SetChannelId(channelId);
 
             var notify = builder.Build();
@@ -44,7 +44,7 @@ namespace ProjectHours.Droid
 
             // Creating a channel that already exists is a no-op, so calling this on every alarm is
             // harmless and guarantees the channel exists before Notify.
-            if ((int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 notificationManager.CreateNotificationChannel(new NotificationChannel(channelId, context.Resources.GetString(Resource.String.notify_channel_alarm), NotificationImportance.High));
             
             // Id 0 is fixed, so each alarm replaces the previous alarm notification instead of

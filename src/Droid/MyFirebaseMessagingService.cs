@@ -54,7 +54,7 @@ namespace ProjectHours.Droid
                 .SetContentIntent(pendingIntent);
 
             // Channels exist only from Android O, so the channel id is set only there.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.O)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
                 notificationBuilder.SetChannelId(channelId);
 
             var notify = notificationBuilder.Build();
@@ -62,7 +62,7 @@ namespace ProjectHours.Droid
 
             // Creating an existing channel is a no-op, so doing it per message guarantees it
             // exists before Notify.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= (int)Android.OS.BuildVersionCodes.O)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.O)
                 notificationManager.CreateNotificationChannel(new NotificationChannel(channelId, Resources.GetString(Resource.String.notify_channel_notice), NotificationImportance.High));
 
             // Id 0 is fixed, so a new push replaces the shown one; it also shares id 0 with alarm
