@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Threading;
 using RestSharp;
 using Android.App;
@@ -236,7 +237,7 @@ namespace ProjectHours.Droid
 
                             // Only an HTTP 200 reaches the body parse. Any other status, including
                             // no response at all, counts as a failure for this entry.
-                            if ((int)response.StatusCode == 200)
+                            if (response.StatusCode == HttpStatusCode.OK)
                             {
                                 ApiResponse apiResponse = JsonConvert.DeserializeObject<ApiResponse>(response.Content);
 
@@ -394,7 +395,7 @@ namespace ProjectHours.Droid
                         {
                             System.Console.WriteLine("*** SYNCHRONIZE SERVICE: STEP 5");
 
-                            if ((int)response.StatusCode == 200)
+                            if (response.StatusCode == HttpStatusCode.OK)
                             {
                                 ApiResponse apiResponse = JsonConvert.DeserializeObject<ApiResponse>(response.Content);
 
@@ -676,7 +677,7 @@ namespace ProjectHours.Droid
                         {
                             System.Console.WriteLine("*** SYNCHRONIZE SERVICE: STEP 5");
 
-                            if ((int)response.StatusCode == 200)
+                            if (response.StatusCode == HttpStatusCode.OK)
                             {
                                 ApiResponse apiResponse = JsonConvert.DeserializeObject<ApiResponse>(response.Content);
 
