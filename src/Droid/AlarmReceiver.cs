@@ -17,8 +17,8 @@ namespace ProjectHours.Droid
         {
             var channelId = Global.AppPackage + ".alarm";
 
-            BigTextStyle notification = new BigTextStyle();
-            notification.BigText(intent.GetStringExtra("message"));
+            BigTextStyle bigTextStyle = new BigTextStyle();
+            bigTextStyle.BigText(intent.GetStringExtra("message"));
 
             // The tap intent names no target, so tapping only dismisses the notification through
             // auto-cancel.
@@ -29,7 +29,7 @@ namespace ProjectHours.Droid
                 .SetColor(ContextCompat.GetColor(context, Resource.Color.colorAccent))
                 .SetContentTitle(intent.GetStringExtra("title"))
                 .SetContentText(intent.GetStringExtra("message"))
-                .SetStyle(notification)
+                .SetStyle(bigTextStyle)
                 .SetAutoCancel(true)
                 .SetContentIntent(PendingIntent.GetActivity(context, 0, contextIntent, PendingIntentFlags.CancelCurrent))
                 .SetWhen(Java.Lang.JavaSystem.CurrentTimeMillis());
