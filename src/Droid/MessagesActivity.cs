@@ -363,7 +363,7 @@ namespace ProjectHours.Droid
 											StartActivity(loginIntent);
 											Activity.Finish();
 
-											Activity.OverridePendingTransition(2131165323, 2131165324);
+											Activity.OverridePendingTransition(Resource.Drawable.push_right_in, Resource.Drawable.push_right_out);
 										});
 
 									alert.Show();
