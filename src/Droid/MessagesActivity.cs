@@ -71,7 +71,7 @@ namespace ProjectHours.Droid
 			rotation = AnimationUtils.LoadAnimation(Activity, Resource.Animation.rotation);
 
 			viewNoResult = view.FindViewById<LinearLayout>(Resource.Id.viewNoResult);
-			view.FindViewById<TextView>(Resource.Id.textViewNoResult).Typeface = Typeface.CreateFromAsset((Activity as Activity).Assets, "fonts/Roboto-Medium.ttf");
+			view.FindViewById<TextView>(Resource.Id.textViewNoResult).Typeface = Typeface.CreateFromAsset(Activity.Assets, "fonts/Roboto-Medium.ttf");
 
 			searchView = (Activity as AppCompatActivity).FindViewById<MaterialSearchView>(Resource.Id.messages_search_view);
 			searchView.SetHint(Resources.GetText(Resource.String.messages_search));
@@ -287,7 +287,7 @@ namespace ProjectHours.Droid
 							switch (list.Auth.Status.ToUpper())
 							{
 								case "OK":
-								(Activity as Activity).RunOnUiThread(() =>
+								Activity.RunOnUiThread(() =>
 								{
 									// sortedItems starts as the same list as tableItems. AddRange
 									// here therefore grows tableItems itself. It stays correct
@@ -343,7 +343,7 @@ namespace ProjectHours.Droid
 								case "INVALID_TOKEN":
 								case "INVALID_USER":
 								// Forzar logout
-								(Activity as Activity).RunOnUiThread(() =>
+								Activity.RunOnUiThread(() =>
 								{
 									Android.Support.V7.App.AlertDialog.Builder alert = new Android.Support.V7.App.AlertDialog.Builder(Activity)
 										.SetTitle(Resources.GetText(Resource.String.error_title))
@@ -453,7 +453,7 @@ namespace ProjectHours.Droid
 		/// </summary>
 		void ShowError(string message)
 		{
-			(Activity as Activity).RunOnUiThread(() =>
+			Activity.RunOnUiThread(() =>
 			{
 				Alert.PresentOKAlert(Resources.GetText(Resource.String.error_title), message, Activity);
 				refresher.Refreshing = false;
@@ -538,7 +538,7 @@ namespace ProjectHours.Droid
 				}
 
 				// A new Typeface is created from the asset every time a row is bound.
-				holder.Title.Typeface = Typeface.CreateFromAsset((context as Context).Assets, "fonts/Roboto-Medium.ttf");
+				holder.Title.Typeface = Typeface.CreateFromAsset(context.Assets, "fonts/Roboto-Medium.ttf");
 				holder.Title.Text = items[position].MessageTitle;
 
 				holder.Date.Text = items[position].MessageDate.ToString("g", new System.Globalization.CultureInfo(Global.AppCulture));
