@@ -185,7 +185,7 @@ namespace ProjectHours.Droid
                         {
                             _client.ExecuteAsync(request, response =>
                             {
-                                if ((int)response.StatusCode == (int)HttpStatusCode.OK)
+                                if (response.StatusCode == HttpStatusCode.OK)
                                 {
                                     var r = JsonConvert.DeserializeObject<ApiResponse>(response.Content);
 
@@ -251,7 +251,7 @@ namespace ProjectHours.Droid
             {
                 Global.SetListViewHeightBasedOnChildren(tableSettings, false);
             };
-            h.PostDelayed(myAction, (long)(500));
+            h.PostDelayed(myAction, 500);
         }
 
         /// <summary>
@@ -305,7 +305,7 @@ namespace ProjectHours.Droid
                     // RunOnUiThread or ShowError.
                     rrah = _client.ExecuteAsync(request, response =>
                     {
-                        if ((int)response.StatusCode == (int)HttpStatusCode.OK)
+                        if (response.StatusCode == HttpStatusCode.OK)
                         {
                             var db = JsonConvert.DeserializeObject<SyncDatabaseApp>(response.Content);
                             // A status outside these cases matches no branch and never dismisses
@@ -470,7 +470,7 @@ namespace ProjectHours.Droid
                         {
                             // StatusCode 0 means no HTTP response came back. The transport status
                             // and error are shown instead of a body.
-                            if ((int)response.StatusCode == 0)
+                            if (response.StatusCode == 0)
                             {
                                 ShowError(alert, Resources.GetText(Resource.String.lblNetworkCommunicationError) + "\n" + Resources.GetString(Resource.String.lblNetworkCommunicationException, response.ResponseStatus.ToString(), response.ErrorMessage));
                                 Console.WriteLine("*** ERROR SETTINGS API GET APP TABLES: " + response.ResponseStatus.ToString() + " - " + response.ErrorMessage);
