@@ -820,10 +820,10 @@ namespace ProjectHours.Shared
                     }
 
                     // Every attachment row of each collected registration is deleted, one
-                    // statement per ID. The loop variable holds a RegistrationID, not a file name.
-                    foreach (int filename in registrations)
+                    // statement per ID.
+                    foreach (int registrationID in registrations)
                     {
-                        sql = "DELETE FROM TbAttachments WHERE RegistrationID=" + filename.ToString();
+                        sql = "DELETE FROM TbAttachments WHERE RegistrationID=" + registrationID.ToString();
                         myCommand.CommandText = sql;
                         try
                         {
