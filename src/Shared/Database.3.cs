@@ -14,7 +14,7 @@ namespace ProjectHours.Shared {
         /// </summary>
         public static Result SaveKindOfWorks(List<KindOfWork> list) {
             Result r = new Result() { Code = "1", Msg = "" };
-            int result = 0;
+            int rowsAffected = 0;
             using (SqliteConnection conn = new SqliteConnection("Data Source=" + Global.DatabaseFilePath))
             {
                 conn.Open();
@@ -60,11 +60,11 @@ namespace ProjectHours.Shared {
                         command.Transaction = trans;
                         try
                         {
-                            result = command.ExecuteNonQuery();
+                            rowsAffected = command.ExecuteNonQuery();
 
                             // Each insert must add exactly one row. Any other count is treated as
                             // a failure and undoes the whole replacement, including the delete.
-                            if (result != 1) {
+                            if (rowsAffected != 1) {
                                 try {
                                     trans.Rollback();
                                 }
@@ -72,7 +72,7 @@ namespace ProjectHours.Shared {
                                     Console.WriteLine("*** ERROR DATABASE Rollback(): " + exc.Message);
                                 }
                                 r.Code = "-1";
-                                r.Msg = "The query '" + query + "' has inserted " + result.ToString() + " rows in the table TbKindOfWorks.";
+                                r.Msg = "The query '" + query + "' has inserted " + rowsAffected.ToString() + " rows in the table TbKindOfWorks.";
                                 Console.WriteLine("*** ERROR DATABASE SaveKindOfWorks(): " + r.Msg);
                                 conn.Close();
                                 return r;
@@ -153,7 +153,7 @@ namespace ProjectHours.Shared {
         /// </summary>
         public static Result SaveOptions(Option opt) {
             Result r = new Result() { Code = "1", Msg = "" };
-            int result = 0;
+            int rowsAffected = 0;
             using (SqliteConnection conn = new SqliteConnection("Data Source=" + Global.DatabaseFilePath))
             {
                 conn.Open();
@@ -198,11 +198,11 @@ namespace ProjectHours.Shared {
                     command.Transaction = trans;
                     try
                     {
-                        result = command.ExecuteNonQuery();
+                        rowsAffected = command.ExecuteNonQuery();
 
                         // A count other than 1 rolls back the delete too, so the previous options
                         // survive a failed save.
-                        if (result != 1)
+                        if (rowsAffected != 1)
                         {
                             try
                             {
@@ -213,7 +213,7 @@ namespace ProjectHours.Shared {
                                 Console.WriteLine("*** ERROR DATABASE Rollback(): " + exc.Message);
                             }
                             r.Code = "-1";
-                            r.Msg = "The query '" + query + "' has inserted " + result.ToString() + " rows in the table TbOptions.";
+                            r.Msg = "The query '" + query + "' has inserted " + rowsAffected.ToString() + " rows in the table TbOptions.";
                             Console.WriteLine("*** ERROR DATABASE SaveOptions(): " + r.Msg);
                             conn.Close();
                             return r;
