@@ -326,11 +326,11 @@ namespace ProjectHours.Shared {
         /// read rows.
         /// </summary>
         public static List<Registration> GetRegistrations(int? status, DateTime? fromDate, DateTime? toDate) {
-            List<Registration> t = new List<Registration>();
+            List<Registration> registrations = new List<Registration>();
             List<WorkerRegistration> wr = new List<WorkerRegistration>();
             WorkerRegistration w = new WorkerRegistration();
             List<ToolRegistration> tr = new List<ToolRegistration>();
-            ToolRegistration o = new ToolRegistration();
+            ToolRegistration t = new ToolRegistration();
             using (SqliteConnection conn = new SqliteConnection("Data Source=" + Global.DatabaseFilePath))
             {
                 conn.Open();
@@ -392,7 +392,7 @@ namespace ProjectHours.Shared {
                     {
                         Console.WriteLine("*** ERROR DATABASE GetRegistrations() Workers: Failed to execute the query '" + query + "'. " + e.Message);
                         conn.Close();
-                        return t;
+                        return registrations;
                     }
                 }
                 // This runs on the same open connection. The tool query mirrors the worker query
@@ -416,37 +416,37 @@ namespace ProjectHours.Shared {
                         SqliteDataReader Reader = command.ExecuteReader();
                         while (Reader.Read())
                         {
-                            o = new ToolRegistration();
-                            o.RegistrationID = Helper.IntFromDB(Reader["RegistrationID"].ToString()).Value;
-                            o.WorkerNumber = Reader["WorkerNumber"].ToString();
-                            o.RegistrationDate = Helper.DateFromDB(Reader["RegistrationDate"].ToString()).Value;
-                            o.ConstructionSite.ConstructionSiteCode = Reader["ConstructionSiteCode"].ToString();
-                            o.ConstructionSite.ConstructionSiteFormatCode = Reader["ConstructionSiteFormatCode"].ToString();
-                            o.ConstructionSite.ConstructionSiteDescription = Reader["ConstructionSiteDescription"].ToString();
-                            o.WorkingPhase.WorkingPhaseCode = Reader["WorkingPhaseCode"].ToString();
-                            if (!string.IsNullOrWhiteSpace(o.WorkingPhase.WorkingPhaseCode))
+                            t = new ToolRegistration();
+                            t.RegistrationID = Helper.IntFromDB(Reader["RegistrationID"].ToString()).Value;
+                            t.WorkerNumber = Reader["WorkerNumber"].ToString();
+                            t.RegistrationDate = Helper.DateFromDB(Reader["RegistrationDate"].ToString()).Value;
+                            t.ConstructionSite.ConstructionSiteCode = Reader["ConstructionSiteCode"].ToString();
+                            t.ConstructionSite.ConstructionSiteFormatCode = Reader["ConstructionSiteFormatCode"].ToString();
+                            t.ConstructionSite.ConstructionSiteDescription = Reader["ConstructionSiteDescription"].ToString();
+                            t.WorkingPhase.WorkingPhaseCode = Reader["WorkingPhaseCode"].ToString();
+                            if (!string.IsNullOrWhiteSpace(t.WorkingPhase.WorkingPhaseCode))
                             {
-                                o.WorkingPhase.WorkingPhaseFormatCode = Global.GetFormatWorkingPhase(Reader["WorkingPhaseCode"].ToString().Substring(Reader["ConstructionSiteFormatCode"].ToString().Replace(".", "").Length));
+                                t.WorkingPhase.WorkingPhaseFormatCode = Global.GetFormatWorkingPhase(Reader["WorkingPhaseCode"].ToString().Substring(Reader["ConstructionSiteFormatCode"].ToString().Replace(".", "").Length));
                             }
-                            o.WorkingPhase.WorkingPhaseDescription = Reader["WorkingPhaseDescription"].ToString();
-                            o.Tool.ToolCode = Reader["ToolCode"].ToString();
-                            o.Tool.ToolDescription = Reader["ToolDescription"].ToString();
-                            o.KindOfWork.KindOfWorkCode = Reader["KindOfWorkCode"].ToString();
-                            o.KindOfWork.KindOfWorkDescription = Reader["KindOfWorkDescription"].ToString();
-                            o.WorkedHours = Helper.DecimalFromDB(Reader["WorkedHours"].ToString()).Value;
-                            o.Notes = Reader["Notes"].ToString();
-                            o.UserRegistrationID = Helper.IntFromDB(Reader["UserRegistrationID"].ToString());
-                            o.RegistrationUser = Reader["RegistrationUser"].ToString();
-                            o.StatusID = Helper.IntFromDB(Reader["StatusID"].ToString()).Value;
-                            o.StatusMessage = Reader["StatusMessage"].ToString();
-                            tr.Add(o);
+                            t.WorkingPhase.WorkingPhaseDescription = Reader["WorkingPhaseDescription"].ToString();
+                            t.Tool.ToolCode = Reader["ToolCode"].ToString();
+                            t.Tool.ToolDescription = Reader["ToolDescription"].ToString();
+                            t.KindOfWork.KindOfWorkCode = Reader["KindOfWorkCode"].ToString();
+                            t.KindOfWork.KindOfWorkDescription = Reader["KindOfWorkDescription"].ToString();
+                            t.WorkedHours = Helper.DecimalFromDB(Reader["WorkedHours"].ToString()).Value;
+                            t.Notes = Reader["Notes"].ToString();
+                            t.UserRegistrationID = Helper.IntFromDB(Reader["UserRegistrationID"].ToString());
+                            t.RegistrationUser = Reader["RegistrationUser"].ToString();
+                            t.StatusID = Helper.IntFromDB(Reader["StatusID"].ToString()).Value;
+                            t.StatusMessage = Reader["StatusMessage"].ToString();
+                            tr.Add(t);
                         }
                     }
                     catch (Exception e)
                     {
                         Console.WriteLine("*** ERROR DATABASE GetRegistrations() Tools: Failed to execute the query '" + query + "'. " + e.Message);
                         conn.Close();
-                        return t;
+                        return registrations;
                     }
                 }
                 conn.Close();
@@ -454,17 +454,17 @@ namespace ProjectHours.Shared {
             // Type 1 marks a worker entry and type 2 marks a tool entry. Exactly one of the two
             // references is set, matching the type.
             foreach (WorkerRegistration wk in wr) {
-                t.Add(new Registration() { RegistrationType = 1, RegistrationDate = wk.RegistrationDate, WorkerRegistration = wk, ToolRegistration = null });
+                registrations.Add(new Registration() { RegistrationType = 1, RegistrationDate = wk.RegistrationDate, WorkerRegistration = wk, ToolRegistration = null });
             }
             foreach (ToolRegistration tk in tr)
             {
-                t.Add(new Registration() { RegistrationType = 2, RegistrationDate = tk.RegistrationDate, WorkerRegistration = null, ToolRegistration = tk });
+                registrations.Add(new Registration() { RegistrationType = 2, RegistrationDate = tk.RegistrationDate, WorkerRegistration = null, ToolRegistration = tk });
             }
             // The newest date comes first. On the same date, worker entries (1) come before tool
             // entries (2). For example, a tool entry from the 3rd and a worker entry from the 3rd,
             // plus one from the 2nd, are ordered worker-3rd, tool-3rd, then the 2nd.
-            t = t.OrderByDescending(x => x.RegistrationDate).ThenBy(x => x.RegistrationType).ToList();
-            return t;
+            registrations = registrations.OrderByDescending(x => x.RegistrationDate).ThenBy(x => x.RegistrationType).ToList();
+            return registrations;
         }
 
 
@@ -483,7 +483,7 @@ namespace ProjectHours.Shared {
                 using (SqliteCommand command = conn.CreateCommand())
                 {
                     // Making a list of registrationIDs to delete
-                    List<int> l = new List<int>();
+                    List<int> registrationIDs = new List<int>();
                     // The IDs are collected before deleting, because attachments are found through
                     // RegistrationID. Once the worker rows are deleted, their IDs can no longer be
                     // looked up.
@@ -496,7 +496,7 @@ namespace ProjectHours.Shared {
                         SqliteDataReader Reader = command.ExecuteReader();
                         while (Reader.Read())
                         {
-                            l.Add(Helper.IntFromDB(Reader["RegistrationID"].ToString()).Value);
+                            registrationIDs.Add(Helper.IntFromDB(Reader["RegistrationID"].ToString()).Value);
                         }
                         // The reader is closed before the same command is reused for the deletes.
                         Reader.Close();
@@ -511,7 +511,7 @@ namespace ProjectHours.Shared {
                     }
 
                     // Delete attachments
-                    foreach (int i in l) {
+                    foreach (int i in registrationIDs) {
                         // Attachments are removed only for the IDs of worker entries selected
                         // above.
                         query = "DELETE FROM TbAttachments WHERE RegistrationID=" + i;
