@@ -118,11 +118,11 @@ namespace ProjectHours.Shared
 							registration.Cost.CostDescription = reader["CostDescription"].ToString();
 							registration.WorkedHours = (decimal)(Helper.DecimalFromDB(reader["WorkedHours"].ToString()));
 							registration.Notes = reader["Notes"].ToString();
-							registration.UserRegistrationID = (int?)(Helper.IntFromDB(reader["UserRegistrationID"].ToString()));
+							registration.UserRegistrationID = Helper.IntFromDB(reader["UserRegistrationID"].ToString());
 							registration.RegistrationUser = reader["RegistrationUser"].ToString();
-							registration.Kilometres = (int?)(Helper.IntFromDB(reader["Kilometres"].ToString()));
-							registration.StartTime = (TimeSpan?)(Helper.TimeFromDB(reader["StartTime"].ToString()));
-							registration.EndTime = (TimeSpan?)(Helper.TimeFromDB(reader["EndTime"].ToString()));
+							registration.Kilometres = Helper.IntFromDB(reader["Kilometres"].ToString());
+							registration.StartTime = Helper.TimeFromDB(reader["StartTime"].ToString());
+							registration.EndTime = Helper.TimeFromDB(reader["EndTime"].ToString());
 							// The attachment list is reset for each row before the attachment
 							// query fills it.
 							registration.Attachments = new List<Attachment>();
@@ -222,11 +222,11 @@ namespace ProjectHours.Shared
 							registration.Cost.CostDescription = reader["CostDescription"].ToString();
 							registration.WorkedHours = (decimal)(Helper.DecimalFromDB(reader["WorkedHours"].ToString()));
 							registration.Notes = reader["Notes"].ToString();
-							registration.UserRegistrationID = (int?)(Helper.IntFromDB(reader["UserRegistrationID"].ToString()));
+							registration.UserRegistrationID = Helper.IntFromDB(reader["UserRegistrationID"].ToString());
 							registration.RegistrationUser = reader["RegistrationUser"].ToString();
-							registration.Kilometres = (int?)(Helper.IntFromDB(reader["Kilometres"].ToString()));
-							registration.StartTime = (TimeSpan?)(Helper.TimeFromDB(reader["StartTime"].ToString()));
-							registration.EndTime = (TimeSpan?)(Helper.TimeFromDB(reader["EndTime"].ToString()));
+							registration.Kilometres = Helper.IntFromDB(reader["Kilometres"].ToString());
+							registration.StartTime = Helper.TimeFromDB(reader["StartTime"].ToString());
+							registration.EndTime = Helper.TimeFromDB(reader["EndTime"].ToString());
 							registration.Attachments = new List<Attachment>();
 							registration.StatusID = (int)(Helper.IntFromDB(reader["StatusID"].ToString()));
 							registration.StatusMessage = reader["StatusMessage"].ToString();
