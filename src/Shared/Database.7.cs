@@ -49,7 +49,7 @@ namespace ProjectHours.Shared {
 	                    reader.Close();
 	                } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() IDs: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    // On failure the empty list is returned, so callers cannot tell an error
 	                    // from having no entries.
 	                    return lstManagerRegistrations;
@@ -122,7 +122,7 @@ namespace ProjectHours.Shared {
 					                    reader0.Close();
 					                } catch (Exception e) {
 										Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Attachments: Failed to execute the query '" + sql0 + "'. " + e.Message);
-					                    ((IDbConnection)conn).Close();
+					                    conn.Close();
 					                    return null;
 					                }
 								}
@@ -133,7 +133,7 @@ namespace ProjectHours.Shared {
 		                    reader.Close();
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Registration: Failed to execute the query '" + sql + "'. " + e.Message);
-		                    ((IDbConnection)conn).Close();
+		                    conn.Close();
 		                    return null;
 		                }
 
@@ -165,7 +165,7 @@ namespace ProjectHours.Shared {
 		                    reader.Close();
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Workers: Failed to execute the query '" + sql + "'. " + e.Message);
-		                    ((IDbConnection)conn).Close();
+		                    conn.Close();
 		                    return null;
 		                }
 
@@ -192,7 +192,7 @@ namespace ProjectHours.Shared {
 		                    reader.Close();
 	                    } catch (Exception e) {
 							Console.WriteLine("*** ERROR DATABASE GetManagerRegistrations() Tools: Failed to execute the query '" + sql + "'. " + e.Message);
-		                    ((IDbConnection)conn).Close();
+		                    conn.Close();
 		                    return null;
 		                }
 
@@ -272,7 +272,7 @@ namespace ProjectHours.Shared {
 				                    }
 				                } catch (Exception e) {
 									Console.WriteLine("*** ERROR DATABASE GetManagerRegistration() Attachments: Failed to execute the query '" + sql0 + "'. " + e.Message);
-				                    ((IDbConnection)conn).Close();
+				                    conn.Close();
 				                    return null;
 				                }
 							}
@@ -281,7 +281,7 @@ namespace ProjectHours.Shared {
 	                    reader.Close();
                     } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistration() Registration: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    // In this method every failure returns null, unlike the list method.
 	                    return null;
 	                }
@@ -309,7 +309,7 @@ namespace ProjectHours.Shared {
 	                    reader.Close();
                     } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistration() Workers: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    return null;
 	                }
 
@@ -334,7 +334,7 @@ namespace ProjectHours.Shared {
 	                    reader.Close();
                     } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistration() Tools: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    return null;
 	                }
 	            }
@@ -368,7 +368,7 @@ namespace ProjectHours.Shared {
 	                    }
                     } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistratioWorkers() Workers: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    return null;
 	                }
 	            }
@@ -401,7 +401,7 @@ namespace ProjectHours.Shared {
 	                    }
                     } catch (Exception e) {
 						Console.WriteLine("*** ERROR DATABASE GetManagerRegistratioTools() Workers: Failed to execute the query '" + sql + "'. " + e.Message);
-	                    ((IDbConnection)conn).Close();
+	                    conn.Close();
 	                    return null;
 	                }
 	            }
