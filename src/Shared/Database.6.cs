@@ -287,7 +287,7 @@ namespace ProjectHours.Shared
                             hour.ToolCode = reader["ToolCode"].ToString();
                             // A NULL or non-numeric WorkedHours throws at .Value. The catch then
                             // discards the whole list and returns null.
-                            hour.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString())!.Value;
+                            hour.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString()).Value;
                             hours.Add(hour);
                         }
                     }
@@ -320,7 +320,7 @@ namespace ProjectHours.Shared
                         SqliteDataReader reader;
                         reader = cmd.ExecuteReader();
                         if (reader.Read()) {
-                            id = Helper.IntFromDB(reader["N"].ToString())!.Value;
+                            id = Helper.IntFromDB(reader["N"].ToString()).Value;
                         }
                     }
                     catch (Exception ex) {
@@ -369,7 +369,7 @@ namespace ProjectHours.Shared
                         SqliteDataReader reader;
                         reader = cmd.ExecuteReader();
                         while (reader.Read()) {
-                            ids.Add(Helper.IntFromDB(reader["UserRegistrationID"].ToString())!.Value);
+                            ids.Add(Helper.IntFromDB(reader["UserRegistrationID"].ToString()).Value);
                         }
                         // The reader must be closed before the same command runs the next query on
                         // this connection. The loop below reuses cmd for three queries per ID.
@@ -399,7 +399,7 @@ namespace ProjectHours.Shared
                             reader = cmd.ExecuteReader();
                             while (reader.Read()) {
                                 itemReg = new WorkerRegistration();
-                                itemReg.RegistrationDate = Helper.DateFromDB(reader["RegistrationDate"].ToString())!.Value;
+                                itemReg.RegistrationDate = Helper.DateFromDB(reader["RegistrationDate"].ToString()).Value;
                                 itemReg.ConstructionSite.ConstructionSiteCode = reader["ConstructionSiteCode"].ToString();
                                 itemReg.ConstructionSite.ConstructionSiteFormatCode = reader["ConstructionSiteFormatCode"].ToString();
                                 itemReg.ConstructionSite.ConstructionSiteDescription = reader["ConstructionSiteDescription"].ToString();
@@ -419,7 +419,7 @@ namespace ProjectHours.Shared
                                     itemReg.WorkingPhase.WorkingPhaseDescription = reader["WorkingPhaseDescription"].ToString();
                                 }
                                 itemReg.UserRegistrationID = Helper.IntFromDB(reader["UserRegistrationID"].ToString());
-                                itemReg.StatusID = Helper.IntFromDB(reader["StatusID"].ToString())!.Value;
+                                itemReg.StatusID = Helper.IntFromDB(reader["StatusID"].ToString()).Value;
                                 itemReg.StatusMessage = reader["StatusMessage"].ToString();
                             }
                             registration.WorkerRegistration = itemReg;
@@ -453,7 +453,7 @@ namespace ProjectHours.Shared
                                 // WorkedHours is forced non-null with .Value, so a NULL or
                                 // unparsable value throws here and ends up in the catch below.
                                 // Kilometres, by contrast, may stay null.
-                                itemWorker.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString())!.Value;
+                                itemWorker.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString()).Value;
                                 itemWorker.Kilometres = Helper.IntFromDB(reader["Kilometres"].ToString());
                                 workers.Add(itemWorker);
                             }
@@ -481,7 +481,7 @@ namespace ProjectHours.Shared
                                 itemTool = new ToolHour();
                                 itemTool.ToolCode = reader["ToolCode"].ToString();
                                 itemTool.ToolDescription = reader["ToolDescription"].ToString();
-                                itemTool.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString())!.Value;
+                                itemTool.WorkedHours = Helper.DecimalFromDB(reader["WorkedHours"].ToString()).Value;
                                 tools.Add(itemTool);
                             }
                             registration.Tools = tools;
