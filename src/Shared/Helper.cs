@@ -955,7 +955,7 @@ namespace ProjectHours.Shared
                 }
                 else
                 {
-                    type = 6;
+                    type = TYPE_OTHER;
                 }
             }
             catch (Exception ex)
