@@ -873,7 +873,7 @@ namespace ProjectHours.Droid
 				return totalHours;
 			}
 
-			decimal GetToolDailyHoursBySite(DateTime date, string resource)
+			decimal GetToolDailyHoursByResource(DateTime date, string resource)
 			{
 				decimal totalHours = 0;
 
@@ -994,7 +994,7 @@ namespace ProjectHours.Droid
 						holder.TotalHoursW.Visibility = ViewStates.Gone;
 						holder.ImgType2.Visibility = ViewStates.Visible;
 						holder.TotalHoursT.Visibility = ViewStates.Visible;
-						holder.TotalHoursT.Text = String.Format("{0:0.##}", GetToolDailyHoursBySite(items[position].RegistrationDate, items[position].ToolRegistration.Tool.ToolCode));
+						holder.TotalHoursT.Text = String.Format("{0:0.##}", GetToolDailyHoursByResource(items[position].RegistrationDate, items[position].ToolRegistration.Tool.ToolCode));
 					}
 					else
 					{

@@ -1310,7 +1310,7 @@ namespace ProjectHours.Droid
                 return hoursCount;
             }
 
-            private decimal GetToolDailyHoursBySite(DateTime date, string resource)
+            private decimal GetToolDailyHoursByResource(DateTime date, string resource)
             {
                 decimal hoursCount = 0;
 
@@ -1434,7 +1434,7 @@ namespace ProjectHours.Droid
                         holder.ImgType2.Visibility = ViewStates.Visible;
                         holder.TotalHoursT.Visibility = ViewStates.Visible;
 
-                        holder.TotalHoursT.Text = string.Format("{0:0.##}", this.GetToolDailyHoursBySite(this.items[position].RegistrationDate, this.items[position].ToolRegistration.Tool.ToolCode));
+                        holder.TotalHoursT.Text = string.Format("{0:0.##}", this.GetToolDailyHoursByResource(this.items[position].RegistrationDate, this.items[position].ToolRegistration.Tool.ToolCode));
                     }
                     else
                     {
