@@ -633,13 +633,13 @@ namespace ProjectHours.Droid
 
                                     // Set alert after X days from now
                                     alarmIntent.RemoveExtra("message");
-                                    alarmIntent.PutExtra("message", this.Resources.GetQuantityString(Resource.Plurals.alert_expiring_data_text, Config.SecondSynReminder, DateTime.Now.ToString("d"), Config.SecondSynReminder));
+                                    alarmIntent.PutExtra("message", this.Resources.GetQuantityString(Resource.Plurals.alert_expiring_data_text, Config.SecondSyncReminder, DateTime.Now.ToString("d"), Config.SecondSyncReminder));
 
                                     pi = PendingIntent.GetBroadcast(this.Activity, 2, alarmIntent, PendingIntentFlags.UpdateCurrent);
 
                                     // The second reminder date, set the same way but with
-                                    // SecondSynReminder days left.
-                                    DateTime dateSecondSync = DateTime.Now.ToLocalTime().AddDays(Config.MaxSyncDelay - Config.SecondSynReminder);
+                                    // SecondSyncReminder days left.
+                                    DateTime dateSecondSync = DateTime.Now.ToLocalTime().AddDays(Config.MaxSyncDelay - Config.SecondSyncReminder);
                                     calendar = Java.Util.Calendar.Instance;
                                     calendar.TimeInMillis = Java.Lang.JavaSystem.CurrentTimeMillis();
                                     calendar.Set(dateSecondSync.Year, dateSecondSync.Month - 1, dateSecondSync.Day);

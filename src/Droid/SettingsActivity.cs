@@ -411,12 +411,12 @@ namespace ProjectHours.Droid
                                     // message changes, and the different request code 2 keeps it a
                                     // separate alarm.
                                     myIntent.RemoveExtra("message");
-                                    myIntent.PutExtra("message", Resources.GetQuantityString(Resource.Plurals.lblReminderMessage, Config.SecondSynReminder, DateTime.Now.ToString("d"), Config.SecondSynReminder));
+                                    myIntent.PutExtra("message", Resources.GetQuantityString(Resource.Plurals.lblReminderMessage, Config.SecondSyncReminder, DateTime.Now.ToString("d"), Config.SecondSyncReminder));
                                     // Request code 2 distinguishes this PendingIntent from the
                                     // first one. Without it, UpdateCurrent would overwrite the
                                     // first alarm.
                                     pendingIntent = PendingIntent.GetBroadcast(Activity, 2, myIntent, PendingIntentFlags.UpdateCurrent);
-                                    df = DateTime.Now.ToLocalTime().AddDays(Config.MaxSyncDelay - Config.SecondSynReminder);
+                                    df = DateTime.Now.ToLocalTime().AddDays(Config.MaxSyncDelay - Config.SecondSyncReminder);
                                     calendar = Java.Util.Calendar.Instance;
                                     calendar.TimeInMillis = Java.Lang.JavaSystem.CurrentTimeMillis();
                                     calendar.Set(df.Year, df.Month - 1, df.Day);

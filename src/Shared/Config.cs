@@ -7,7 +7,7 @@ namespace ProjectHours.Shared
 
         // Days before MaxSyncDelay runs out when the reminders fire.
         public static int FirstSyncReminder = 3;
-        public static int SecondSynReminder = 1;
+        public static int SecondSyncReminder = 1;
 
         // Quality points dropped at each step of the dynamic image compression.
         public static int RateCompression = 10;
